@@ -1,0 +1,20 @@
+using Carving;
+using RogueLive.Behaviors;
+using CarvingActions = Carving.Actions;
+
+namespace RogueLive
+{
+    /// <summary>
+    /// 通り抜けが出来ない消失可能なアイテムクラス
+    /// </summary>
+    public class NotPassItemObject : ItemObject
+    {
+        /// <summary>
+        /// コンストラクタ
+        /// </summary>
+        public NotPassItemObject()
+        {
+
+        }
+    }
+}

@@ -1,0 +1,21 @@
+using Carving;
+using RogueLive.Behaviors;
+using CarvingActions = Carving.Actions;
+using Carving.Behaviors;
+
+namespace RogueLive
+{
+    /// <summary>
+    /// 通り抜けが出来る消失可能なアイテムクラス
+    /// </summary>
+    public class PassItemObject : ItemObject
+    {
+        /// <summary>
+        /// コンストラクタ
+        /// </summary>
+        public PassItemObject()
+        {
+
+        }
+    }
+}
