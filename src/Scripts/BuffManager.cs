@@ -210,7 +210,7 @@ namespace RogueLive
 			}
 		}
 
-		public void PushBuff(string name, Effects.Base effect, int duration)
+		public void PushBuff(string name, Effects.Base effect, int duration = -1)
 		{
 			int i = 0;
 			for (int num = effectBuffFlags.Length; i < num; i++)

@@ -15,8 +15,8 @@ namespace RogueLive {
         public static readonly ExtendParameters[] ExtendParametersList = System.Enum.GetValues(typeof(ExtendParameters)) as ExtendParameters[];
         private static readonly string[] extendParamName = new string[] { "ライフ", "スタミナ", "スピリット", "抵抗力", "精神防御", "切り攻撃", "刺し攻撃", "打撃", "高熱攻撃", "冷気攻撃", "毒攻撃", "精神攻撃", "切り防御", "刺し防御", "打撃防御", "高熱防御", "冷気防御", "命中", "回避", "技術力", "知識" };
 
-        public enum EquipParts { Weapon, Head, Body, Accessory1, Accessory2 };
-        public static readonly EquipParts[] EquipPartsList = System.Enum.GetValues(typeof(EquipParts)) as EquipParts[];
+        public enum EquipParts { Weapon, Head, Body, Accessory1, Accessory2, Max };  // Max は部位数 (未選択)
+        public static readonly EquipParts[] EquipPartsList = System.Array.FindAll(System.Enum.GetValues(typeof(EquipParts)) as EquipParts[], p => p != EquipParts.Max);
         private static readonly string[] equipPartsName = new string[] { "武器", "頭", "胴", "アクセサリ", "アクセサリ" };
 
         public class EquipItems {

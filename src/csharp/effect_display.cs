@@ -95,6 +95,11 @@ namespace RogueLive {
       Serif,
     }
 
+    // ダメージ表示の角度
+    public static class DamageType {
+      public const int Normal = 11;
+    }
+
     void Start() {
       elements = new Element[32];
       for (int i = 0, n = elements.Length; i < n; ++i) {
@@ -208,7 +213,7 @@ namespace RogueLive {
       }
     }
 
-    public void Damage(int value, MapObject obj, int angle) {
+    public void Damage(int value, MapObject obj, int angle = DamageType.Normal) {
       Vector3 pos = obj.gameObject.transform.position;
       pos.x += dirs[angle].x * 0.2f;
       pos.y += dirs[angle].y * 0.2f;
@@ -218,7 +223,7 @@ namespace RogueLive {
            Type.Damage, angle, obj);
     }
     
-    public void Recovery(int value, MapObject obj, int angle) {
+    public void Recovery(int value, MapObject obj, int angle = 3) {
       Vector3 pos = obj.gameObject.transform.position;
       pos.x += dirs[angle].x * 0.2f;
       pos.y += dirs[angle].y * 0.2f;

@@ -7,6 +7,7 @@ using System.Text.RegularExpressions;
 using UnityEngine;
 using AssetBundles;
 using TMPro;
+using RogueLive.Save;
 
 namespace RogueLive {
 	public static class Utility {
@@ -230,7 +231,7 @@ namespace RogueLive {
 		public static bool JobWait() {
 			return true;
 		}
-		public static void DropLiftedObject(MapObject liftObj, bool floating) {
+		public static void DropLiftedObject(MapObject liftObj, bool floating = false) {
 			// リフト上げていた最後のオブジェが落ちる
 			if(liftObj == null) {
 				return;
@@ -252,7 +253,7 @@ namespace RogueLive {
 				DropLiftedObject(liftObj.liftUpObject, floating);
 			}
 		}
-		public static void PlayAttackSE(MapObject obj, MapObjectTable.Flag motion) {
+		public static void PlayAttackSE(MapObject obj, MapObjectTable.Flag motion = MapObjectTable.Flag.None) {
 			MapObjectTable.Flag type = obj.GetAttackFlag();
 			if((type & MapObjectTable.Flag.Heat) != 0) {
 				CommonObjects.soundManager.PlaySE(SoundManager.SE.Fire);
@@ -386,7 +387,7 @@ namespace RogueLive {
 				return false;
 			}
 		}
-		public static string ReplaceTagText(string text){
+		public static string ReplaceTagText(this string text){
 			return tagRegex.Replace(text, WordScrambler);
 		}
 		[System.Diagnostics.Conditional("RLDEBUG")]

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
-using RogueLive.Save.Buffs;
+using static RogueLive.Save.Buffs;
 
 using Effect = RogueLive.Save.Buffs.Effect;
 
@@ -115,7 +115,7 @@ namespace RogueLive.Effects
 			return effect;
 		}
 		// 効果の種類を判別
-		protected AffectType GetAffectType(float resist)
+		protected AffectType GetAffectType(float resist = 0f)
 		{
 			if (resist < 0f) return AffectType.None;
 			if (itemParam != null)
@@ -131,7 +131,7 @@ namespace RogueLive.Effects
 			return AffectType.None;
 		}
 		// 相手を取得
-		protected MapObject GetTargetObject(MapObject obj, int range)
+		protected MapObject GetTargetObject(MapObject obj, int range = 1)
 		{
 			var box = obj.GetForwardBox();
 			var objs = GameManager.Map.GetNeighborMapObjects(obj.pos, box, obj.dir, range, range, NodeTypes.CharacterNotPassItemPassItem);
@@ -146,7 +146,7 @@ namespace RogueLive.Effects
 			return null;
 		}
 		// キャラクターを取得
-		protected CharacterObject GetTargetCharacter(MapObject obj, int range)
+		protected CharacterObject GetTargetCharacter(MapObject obj, int range = 1)
 		{
 			var objs = GameManager.Map.GetNeighborMapObjects(obj.pos, obj.GetForwardBox(), obj.dir, range, range, NodeTypes.Character);
 			if (objs.Count > 0)

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using RogueLive.Save.Buffs;
+using static RogueLive.Save.Buffs;
 
 namespace RogueLive.Effects
 {

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
+using RogueLive.Save;
 
 namespace RogueLive
 {
@@ -305,7 +306,7 @@ namespace RogueLive
             CommonObjects.saveManager.saveData.startCamp = true;
             CommonObjects.saveManager.Serialize(CommonObjects.saveManager.saveData.mapID);
             yield return CommonObjects.saveManager.Save(CommonObjects.saveManager.commonData.currentSlot);
-            if (CommonObjects.saveManager.error == Error.None)
+            if (CommonObjects.saveManager.error == SaveManager.Error.None)
             {
                 AddBuyNum(node.chargesParam.groupID, -downloadNum);
                 var mapObjectParam = CommonObjects.mapObjectTable[node.itemParam.id];
@@ -319,7 +320,7 @@ namespace RogueLive
                 }
                 CommonObjects.messageWindow.PushSystem("No." + CommonObjects.saveManager.commonData.currentSlot + "にセーブをしました");
                 yield return CommonObjects.saveManager.SaveCommon();
-                if (CommonObjects.saveManager.error != Error.None)
+                if (CommonObjects.saveManager.error != SaveManager.Error.None)
                 {
                     CommonObjects.messageWindow.PushSystem("共通データのセーブに失敗しました");
                 }

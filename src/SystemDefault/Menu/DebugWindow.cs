@@ -2,7 +2,7 @@ using System.Collections;
 using UnityEngine;
 using AssetBundles;
 using TMPro;
-using Carving.Extension;
+using RogueLive.Save;
 
 namespace RogueLive
 {
@@ -473,7 +473,7 @@ namespace RogueLive
             CommonObjects.saveManager.saveData.startCamp = false;
             CommonObjects.saveManager.Serialize(mapID);
             yield return CommonObjects.saveManager.Save(CommonObjects.saveManager.commonData.currentSlot);
-            if (CommonObjects.saveManager.error == SaveManager.Error.Error_Success)
+            if (CommonObjects.saveManager.error == SaveManager.Error.None)
             {
                 yield return CommonObjects.saveManager.SaveCommon();
             }

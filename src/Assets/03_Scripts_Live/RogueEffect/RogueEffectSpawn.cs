@@ -83,7 +83,7 @@ namespace RogueLive.Effects
 			}
 
 			receiveObj.actionFlow.Clear();
-			receiveObj.actionFlow.PushBack(Utility.JobWait);
+			receiveObj.actionFlow.PushBack(RogueLive.Utility.JobWait);
 			GameManager.CallStartCoroutine(StartSpawn(receiveObj, id, num, save));
 
 			return true;

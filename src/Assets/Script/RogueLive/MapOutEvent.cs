@@ -1,4 +1,5 @@
 using System.Collections;
+using RogueLive.Save;
 
 namespace RogueLive.Events
 {
@@ -54,10 +55,10 @@ namespace RogueLive.Events
 			CommonObjects.saveManager.saveData.startCamp = false;
 			CommonObjects.saveManager.Serialize(mapID);
 			yield return CommonObjects.saveManager.Save(CommonObjects.saveManager.commonData.currentSlot);
-			if (CommonObjects.saveManager.error == SaveManager.Result.Succeeded)
+			if (CommonObjects.saveManager.error == SaveManager.Error.None)
 			{
 				yield return CommonObjects.saveManager.SaveCommon();
-				if (CommonObjects.saveManager.error == SaveManager.Result.Succeeded)
+				if (CommonObjects.saveManager.error == SaveManager.Error.None)
 				{
 					CommonObjects.messageWindow.PushSystem("No." + CommonObjects.saveManager.commonData.currentSlot + "にセーブをしました");
 				}

@@ -86,7 +86,7 @@ namespace RogueLive
             }
         }
 
-        public void SetFollowObject(GameObject obj, bool fit)
+        public void SetFollowObject(GameObject obj, bool fit = false)
         {
             this.followObject = obj;
             this.moveType = MoveType.FollowObject;

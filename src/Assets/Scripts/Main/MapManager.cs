@@ -1915,7 +1915,7 @@ namespace RogueLive
             return objList;
         }
 
-        public MapPosition GetStandNodeRound(MapObject obj, MapPosition pos, MapNodeBox box, int outerNum, MapDirection.Type dir, int moveUp, int moveDown, bool origin)
+        public MapPosition GetStandNodeRound(MapObject obj, MapPosition pos, MapNodeBox box, int outerNum, MapDirection.Type dir, int moveUp = 4, int moveDown = 4, bool origin = false)
         {
             var posList = pos.GetRoundPositions(outerNum, dir);
 
@@ -2049,7 +2049,7 @@ namespace RogueLive
             }
         }
 
-        public void ForceMove(MapObject obj, MapPosition startPos, MapPosition endPos, MapDirection.Type dir, bool @set)
+        public void ForceMove(MapObject obj, MapPosition startPos, MapPosition endPos, MapDirection.Type dir, bool @set = false)
         {
             var box = obj.GetTurnBox(dir);
 
@@ -2106,7 +2106,7 @@ namespace RogueLive
             objList.Clear();
         }
 
-        public bool MoveRoundOrDestroy(MapObject obj, MapDirection.Type dir, bool @set, bool origin)
+        public bool MoveRoundOrDestroy(MapObject obj, MapDirection.Type dir, bool @set = false, bool origin = true)
         {
             var box = obj.GetForwardBox();
             if (@set)

@@ -262,7 +262,7 @@ namespace RogueLive
 		IEnumerator SaveCommon()
 		{
 			yield return CommonObjects.saveManager.SaveCommon();
-			if (CommonObjects.saveManager.error != SaveData.Error.None)
+			if (CommonObjects.saveManager.error != SaveManager.Error.None)
 			{
 				CommonObjects.messageWindow.PushSystem("セーブに失敗しました");
 			}
@@ -308,7 +308,7 @@ namespace RogueLive
 		IEnumerator CleanUp(int slot)
 		{
 			yield return CommonObjects.saveManager.Load(slot);
-			if (CommonObjects.saveManager.error != SaveData.Error.None)
+			if (CommonObjects.saveManager.error != SaveManager.Error.None)
 			{
 				CommonObjects.messageWindow.PushSystem("読み込みに失敗しました");
 			}
@@ -316,10 +316,10 @@ namespace RogueLive
 			{
 				CommonObjects.saveManager.saveData.CleanMaps();
 				yield return CommonObjects.saveManager.Save(slot);
-				if (CommonObjects.saveManager.error == SaveData.Error.None)
+				if (CommonObjects.saveManager.error == SaveManager.Error.None)
 				{
 					yield return CommonObjects.saveManager.SaveCommon();
-					if (CommonObjects.saveManager.error == SaveData.Error.None)
+					if (CommonObjects.saveManager.error == SaveManager.Error.None)
 					{
 						CommonObjects.messageWindow.PushSystem("No." + slot + "にセーブをしました");
 					}

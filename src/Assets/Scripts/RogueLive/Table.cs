@@ -466,6 +466,7 @@ namespace RogueLive {
 
         [Flags]
         public enum Flag {
+            None            = 0,
             Lift            = (1 << 31),    //= 0x80000000,
             EnemyLift       = (1 << 30),    //= 0x40000000,
             Stand           = (1 << 29),    //= 0x20000000,

@@ -2,9 +2,9 @@ using System.Collections.Generic;   // List
 using UnityEngine;                  // SerializeField, MonoBehaviour, gameObject, Transform, Mathf, Sprite, Color
 using UnityEngine.UI;               // Image, Button, ScrollRect
 using TMPro;                        // TextMeshProUGUI
-using SkillParam = SkillTable.Param;    // SkillParam
-using SkillFlag = SkillTable.Flag;      // SkillFlag
-using Decide = MapObjectController.Decide;  // Decide
+using SkillParam = RogueLive.SkillTable.Param;    // SkillParam
+using SkillFlag = RogueLive.SkillTable.Flag;      // SkillFlag
+using Decide = RogueLive.MapObjectController.Decide;  // Decide
 
 namespace RogueLive
 {
@@ -241,7 +241,7 @@ namespace RogueLive
                     GameManager.Player.UseSkill())
                 {
                     skills[k] = state;   // 使用させる
-                    action = param[SkillFlag.ZeroStep] ? Decide.StatusFree : Decide.Status;
+                    action = param[SkillFlag.ZeroStep] ? Decide.UseZeroStepSkill : Decide.UseOneStepSkill;
                     return;
                 }
             }

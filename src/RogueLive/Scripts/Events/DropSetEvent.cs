@@ -1,5 +1,5 @@
 using System.Collections;
-using Carving.JobFlow;
+using static Carving.JobFlow;
 
 namespace RogueLive.Events
 {

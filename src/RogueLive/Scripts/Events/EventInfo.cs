@@ -29,7 +29,7 @@ namespace RogueLive.Events
             get { return debug; }
         }
 
-        public void Init(MapObject obj)
+        public void Init(MapObject obj = null)
         {
             pos = new MapPosition(transform.position);
             dir = MapDirection.GetDirByAngle(transform.eulerAngles.y);

@@ -1,4 +1,3 @@
-using Carving.ScriptEngine;
 using System.Diagnostics;
 using System;
 using UnityEngine;

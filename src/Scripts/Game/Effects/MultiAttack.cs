@@ -1,5 +1,4 @@
 using UnityEngine;
-using Effect;
 using RogueLive.Save;
 
 namespace RogueLive.Effects
@@ -106,7 +105,7 @@ namespace RogueLive.Effects
 
         private bool JobAttack()
         {
-            Vector2Int dir = MapDirection.GetMovePosition( targetObj.pos, targetObj.dir );
+            MapPosition dir = MapDirection.GetMovePosition( targetObj.pos, targetObj.dir );
 
             if( targetObj.CheckAttack( dir ) && ! targetObj.Attack(false) )
             {

@@ -1,5 +1,5 @@
 using Carving;
-using Carving.JobFlow;
+using static Carving.JobFlow;
 using UnityEngine;
 using RogueLive.Effects;
 using System.Collections;

@@ -1,5 +1,4 @@
 using Carving;
-using RogueLive.Behaviors;
 using RogueLive.Actions;
 
 namespace RogueLive

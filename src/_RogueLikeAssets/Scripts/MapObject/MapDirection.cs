@@ -53,7 +53,7 @@ namespace RogueLive
         /// <param name="dir">方向</param>
         /// <param name="step">マス数</param>
         /// <returns>回転した方向</returns>
-        public static Type Turn(Type dir, int step)
+        public static Type Turn(Type dir, int step = 1)
         {
             switch (dir)
             {

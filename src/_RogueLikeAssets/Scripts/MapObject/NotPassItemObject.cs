@@ -1,6 +1,4 @@
 using Carving;
-using RogueLive.Behaviors;
-using CarvingActions = Carving.Actions;
 
 namespace RogueLive
 {

@@ -1,7 +1,4 @@
 using Carving;
-using RogueLive.Behaviors;
-using CarvingActions = Carving.Actions;
-using Carving.Behaviors;
 
 namespace RogueLive
 {

@@ -53,9 +53,9 @@ namespace RogueLive
                 info.state.SetFlag(flag: MapObjectState.Flag.Sleep, b: false);
                 var param = new Effects.Param(type: Effects.Type.Sleep,
                                               flag: Effects.Flag.InitBuff | Effects.Flag.RecoveryDebuff,
-                                              value: 0, rate: 0, min: 0, max: 0, turn: 0);
+                                              p0: 0, p1: 0, p2: 0, p3: 0, p4: 0);
                 buffs.PushBuff("睡眠", new JamAction(info: new EffectInfo { param = param }, 
-                                                     type: JamAction.Type.Sleep), max: -1);
+                                                     type: JamAction.Type.Sleep), duration: -1);
             }
         }
 
@@ -307,7 +307,7 @@ namespace RogueLive
 
         public virtual bool CheckUseSkill(SkillState state, SkillTable.Param param, string skillName)
         {
-            return useSkillAction.Check(skillState: state, param: param, skillName: skillName);
+            return useSkillAction.Check(state: state, param: param, skillName: skillName);
         }
 
         public virtual bool UseSkill()
@@ -332,9 +332,9 @@ namespace RogueLive
         {
             base.ActivateAction(decide: decide);
 
-            if (buffs.Erase(match: x => x.type == Effects.Type.Sleep, process: x => { }))
+            if (buffs.Erase(pred: x => x.type == Effects.Type.Sleep, action: x => { }))
             {
-                CommonObjects.messageWindow.Push(message: Name + "は目を覚ました", obj: this);
+                CommonObjects.messageWindow.Push(text: Name + "は目を覚ました", obj: this);
             }
         }
 

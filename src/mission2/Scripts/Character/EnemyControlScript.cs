@@ -33,8 +33,8 @@ namespace RogueLive
             try
             {
                 script = new Carving.LuaManager();
-                script.Import(name: "event", obj: this);
-                script.CompileCoroutine(text: text);
+                script.Import(name: "event", instance: this);
+                script.CompileCoroutine(code: text);
                 script.CreateCoroutine();
             }
             catch (System.Exception)
@@ -171,17 +171,17 @@ namespace RogueLive
             }
             var obj = this.obj;
             var map = GameManager.Map;
-            var oD = MapDirection.GetHorizontalDirection(a: obj.pos, b: pos);
+            var oD = MapDirection.GetHorizontalDirection(origin: obj.pos, target: pos);
             if (oD == MapDirection.Type.None)
             {
                 return false;
             }
-            oD = MapDirection.Turn(dir: oD, value: 4);
+            oD = MapDirection.Turn(dir: oD, step: 4);
             for (int i = 0, n = MapDirection.dirs.Length; i < n; ++i)
             {
-                oD = MapDirection.Turn(dir: oD, value: 1);
-                if (map.GetMovePosition(obj: obj, dir: oD, pos: obj.pos, step: 1,
-                                        adjust: 2, box: obj.GetTurnBox(d: oD)).InValid())
+                oD = MapDirection.Turn(dir: oD, step: 1);
+                if (map.GetMovePosition(obj: obj, dir: oD, pos: obj.pos, up: 1,
+                                        down: 2, box: obj.GetTurnBox(dir: oD)).InValid())
                 {
                     continue;
                 }
@@ -243,10 +243,10 @@ namespace RogueLive
             var obj = this.obj as CharacterObject;
             var actionP = obj.actionParam;
 
-            var range = obj.GetForwardBox().GetDistance(a: obj.pos, b: targetObj.pos,
-                                                        next: targetObj.GetForwardBox());
+            var range = obj.GetForwardBox().GetDistance(myPos: obj.pos, otherPos: targetObj.pos,
+                                                        otherBox: targetObj.GetForwardBox());
             {
-                var max = actionP.activateRange;
+                int max = actionP.activateRange;
                 if (obj.Activated)
                 {
                     max = Mathf.Max(a: max, b: (int)targetObj.status.throwDistance);
@@ -260,7 +260,7 @@ namespace RogueLive
 
             if (actionP[flag: ActionTable.Flag.Neutrality] && !obj.Activated)
             {
-                r = ActionSkill(flag: ActionTable.SkillParam.Flag.Always, nearEnemy: null);
+                r = ActionSkill(activateFlag: ActionTable.SkillParam.Flag.Always, targetObj: null);
                 if (r != MapObjectController.Decide.None)
                 {
                     return r;
@@ -268,7 +268,7 @@ namespace RogueLive
                 return ActionRandomMove(rate: actionP.randomMoveRate);
             }
 
-            if (obj.Activated || Utility.WithinEyesight(main: obj, target: targetObj, range: actionP.eyesight))
+            if (obj.Activated || Utility.WithinEyesight(eyeObject: obj, target: targetObj, width: actionP.eyesight))
             {
                 obj.Activated = true;
             }
@@ -287,7 +287,7 @@ namespace RogueLive
                 return r;
             }
 
-            r = ActionEscape(nearEnemy: nearEnemy ?? farEnemy, minRange: 0);
+            r = ActionEscape(target: nearEnemy ?? farEnemy, rateAjust: 0);
             if (r != MapObjectController.Decide.None)
             {
                 return r;
@@ -295,7 +295,7 @@ namespace RogueLive
 
             if (farEnemy != null)
             {
-                r = ActionThrow(nearEnemy: farEnemy);
+                r = ActionThrow(enemy: farEnemy);
                 if (r != MapObjectController.Decide.None)
                 {
                     return r;
@@ -304,12 +304,12 @@ namespace RogueLive
 
             if (nearEnemy != null)
             {
-                r = ActionSkill(flag: ActionTable.SkillParam.Flag.Enemy, nearEnemy: nearEnemy);
+                r = ActionSkill(activateFlag: ActionTable.SkillParam.Flag.Enemy, targetObj: nearEnemy);
                 if (r != MapObjectController.Decide.None && ActionTurn(pos: nearEnemy.pos) != MapObjectController.Decide.None)
                 {
                     return r;
                 }
-                r = ActionAttack(nearEnemy: nearEnemy);
+                r = ActionAttack(enemy: nearEnemy);
                 if (r != MapObjectController.Decide.None)
                 {
                     return r;
@@ -318,7 +318,7 @@ namespace RogueLive
 
             if (farEnemy != null)
             {
-                r = ActionSkill(flag: ActionTable.SkillParam.Flag.Enemy, nearEnemy: farEnemy);
+                r = ActionSkill(activateFlag: ActionTable.SkillParam.Flag.Enemy, targetObj: farEnemy);
                 if (r != MapObjectController.Decide.None && ActionTurn(pos: farEnemy.pos) != MapObjectController.Decide.None)
                 {
                     return r;
@@ -327,14 +327,14 @@ namespace RogueLive
 
             if (fellow != null)
             {
-                r = ActionSkill(flag: ActionTable.SkillParam.Flag.Fellow, nearEnemy: fellow);
+                r = ActionSkill(activateFlag: ActionTable.SkillParam.Flag.Fellow, targetObj: fellow);
                 if (r != MapObjectController.Decide.None && ActionTurn(pos: fellow.pos) != MapObjectController.Decide.None)
                 {
                     return r;
                 }
             }
 
-            r = ActionSkill(flag: ActionTable.SkillParam.Flag.Always, nearEnemy: farEnemy);
+            r = ActionSkill(activateFlag: ActionTable.SkillParam.Flag.Always, targetObj: farEnemy);
             if (r != MapObjectController.Decide.None)
             {
                 return r;
@@ -398,7 +398,7 @@ namespace RogueLive
             var selfForward = obj.GetForwardBox();
             var forR = Mathf.Max(a: selfForward.XLength, b: selfForward.ZLength) - 1 +
                        obj.status.throwDistance;
-            var list = map.GetRoundMapObjects(pos: obj.pos, dir: obj.dir, xRange: forR, zRange: forR,
+            var list = map.GetRoundMapObjects(pos: obj.pos, dir: obj.dir, outerNum: forR, height: forR,
                                               types: NodeTypes.Character);
             for (int i = 0, n = list.Count; i < n; ++i)
             {
@@ -413,7 +413,7 @@ namespace RogueLive
                     {
                         farEnemy = p as CharacterObject;
                     }
-                    if (selfForward.GetDistance(a: obj.pos, b: p.pos, next: p.GetForwardBox()) <=
+                    if (selfForward.GetDistance(myPos: obj.pos, otherPos: p.pos, otherBox: p.GetForwardBox()) <=
                         obj.status.attackRange)
                     {
                         nearEnemy = p as CharacterObject;
@@ -455,8 +455,8 @@ namespace RogueLive
                                               param: param, skillName: memberP.nickName))
                         {
                             return param[flag: SkillTable.Flag.ZeroStep] ?
-                                   MapObjectController.Decide.UseSkillZeroStep :
-                                   MapObjectController.Decide.UseSkill;
+                                   MapObjectController.Decide.UseZeroStepSkill :
+                                   MapObjectController.Decide.UseOneStepSkill;
                         }
                     }
                     break;
@@ -464,7 +464,7 @@ namespace RogueLive
                 case RogueLive.ActionScript.Decide.Attack:
                     if (nearEnemy != null)
                     {
-                        var r = ActionAttack(nearEnemy: nearEnemy);
+                        var r = ActionAttack(enemy: nearEnemy);
                         if (r != MapObjectController.Decide.None)
                         {
                             return r;
@@ -482,7 +482,7 @@ namespace RogueLive
                     break;
                 case RogueLive.ActionScript.Decide.Escape:
                     {
-                        var r = ActionEscape(nearEnemy: nearEnemy ?? farEnemy, minRange: 1);
+                        var r = ActionEscape(target: nearEnemy ?? farEnemy, rateAjust: 1);
                         if (r != MapObjectController.Decide.None)
                         {
                             return r;

@@ -72,7 +72,7 @@ namespace RogueLive {
 				Effects.Param effectParam = item.GetEffect(i);
 				if (effectParam.type == Effects.Type.GrowParam) {
 					for (int j = 0; j < Effects.Param.paramMax; j++) {
-						int value = effectParam[j];
+						int value = (int)effectParam[j];
 						if (value != 0) {
 							if (value < 0) {
 								// 全パラメータにチェック

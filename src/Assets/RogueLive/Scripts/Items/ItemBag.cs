@@ -184,7 +184,7 @@ namespace RogueLive
 			return null;
 		}
 
-		public Node Pop( MapObjectState state, int num )
+		public Node Pop( MapObjectState state, int num = 1 )
 		{
 			Node node = GetNode( state );
 			node.num -= num;

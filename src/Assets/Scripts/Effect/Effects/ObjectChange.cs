@@ -1,4 +1,3 @@
-using Carving.Coroutine;
 using RogueLive;
 using RogueLive.Events;
 using System.Collections;

@@ -1,6 +1,5 @@
 using UnityEngine;
 using System.Collections;
-using Effect;
 using RogueLive.Save;
 
 namespace RogueLive.Effects

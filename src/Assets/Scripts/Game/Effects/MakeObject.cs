@@ -1,7 +1,6 @@
 using UnityEngine;
 using System.Collections;
 using Carving;
-using Effect;
 using RogueLive.Save;
 
 namespace RogueLive.Effects

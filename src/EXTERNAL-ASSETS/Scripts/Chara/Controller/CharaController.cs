@@ -36,7 +36,7 @@ namespace RogueLive
 			case Decide.Turn:
 				return characterObject.Turn();
 			case Decide.Attack:
-				return characterObject.Attack(discovery: true);
+				return characterObject.Attack(activateEffect: true);
 			case Decide.Lift:
 				return characterObject.Lift();
 			case Decide.Throw:
@@ -125,7 +125,7 @@ namespace RogueLive
 				return Decide.None;
 			}
 			MapDirection.Type horizontalDirection = MapDirection.GetHorizontalDirection(obj.pos, target.pos);
-			if (horizontalDirection == MapDirection.Type.Wait)
+			if (horizontalDirection == MapDirection.Type.None)
 			{
 				return Decide.None;
 			}
@@ -152,7 +152,7 @@ namespace RogueLive
 			if (ActionTurn(enemy.pos) != Decide.None)
 			{
 				MapDirection.Type horizontalDirection = MapDirection.GetHorizontalDirection(obj.pos, enemy.pos);
-				if (horizontalDirection == MapDirection.Type.Wait)
+				if (horizontalDirection == MapDirection.Type.None)
 				{
 					return Decide.None;
 				}
@@ -183,7 +183,7 @@ namespace RogueLive
 			if (targetObj != null)
 			{
 				MapDirection.Type horizontalDirection = MapDirection.GetHorizontalDirection(obj.pos, targetObj.pos);
-				if (horizontalDirection == MapDirection.Type.Wait)
+				if (horizontalDirection == MapDirection.Type.None)
 				{
 					horizontalDirection = obj.dir;
 				}

@@ -40,7 +40,7 @@ namespace RogueLive.Effects
 				GameManager.Map.ForEachItems ((obj) => {
 					ItemTable.Param param = CommonObjects.itemTable [obj.ID];
 					if (param == null || !param [ItemTable.Flag.Rare]) {
-						if (obj.info.state [Carving.MapObjectState.Flag.Save]) {
+						if (obj.info.state [MapObjectState.Flag.Save]) {
 							obj.DestroyAndRemoveMap ();
 						}
 					}

@@ -10,6 +10,14 @@ namespace RogueLive.Effects
 
 		public static readonly int paramMax = 5;
 
+		// パラメータの添字 (全エフェクト共通)
+		public const int Param0 = 0, Param1 = 1, Param2 = 2, Param3 = 3, Param4 = 4;
+		public const int Value = 0, ID = 0, Reduce = 0, DamageMin = 0;	// [0] 基礎値・ID
+		public const int RunTurn = 1, AbsorbType = 1;	// [1] ターン数・吸収の種類
+		public const int Lottery = 2, Rate = 2;	// [2] 成功確率
+		public const int Command = 3;	// [3] フラグ
+		public const int Attack = 4;	// [4] 影響係数
+
 		readonly float[] param;
 
 		public readonly Flag flag;

@@ -97,7 +97,7 @@ namespace RogueLive
         /// <param name="levelName">シーン名</param>
         /// <param name="isAdditive">シーンを追加してロードするならtrue</param>
         /// <returns>リクエスト</returns>
-        public static AssetBundleLoadOperation LoadLevelAsync(string assetBundleName, string levelName, bool isAdditive)
+        public static AssetBundleLoadOperation LoadLevelAsync(string assetBundleName, string levelName, bool isAdditive = false)
         {
             return AssetBundleManager.LoadLevelAsync(assetBundleName, levelName, isAdditive);
         }

@@ -1,4 +1,4 @@
-using Carving.JobFlow;
+using static Carving.JobFlow;
 using RogueLive.Actions;
 using RogueLive.Effects;
 using System.Collections;

@@ -200,7 +200,7 @@ namespace RogueLive
 							obj.CheckTurn(MapDirection.Type.None);
 							if ((obj as CharacterObject).CheckUseSkill(skillState, skillParam, string.Empty))
 							{
-								return skillParam[SkillTable.Flag.ZeroStep] ? Decide.Camp : Decide.Skill;
+								return skillParam[SkillTable.Flag.ZeroStep] ? Decide.UseZeroStepSkill : Decide.UseOneStepSkill;
 							}
 						}
 					}

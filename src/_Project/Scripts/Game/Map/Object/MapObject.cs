@@ -434,7 +434,7 @@ namespace RogueLive{
       }
     }
 
-    public bool Dead(MapObject attackedObj){
+    public bool Dead(MapObject attackedObj = null){
       return deadAction.Execute(attackedObj);
     }
 
@@ -1001,7 +1001,7 @@ namespace RogueLive{
       return ret;
     }
 
-    public void SetActivateMotionFlow(JobFlow flow, bool effect){
+    public void SetActivateMotionFlow(JobFlow flow, bool effect = true){
       if( effect ){
         CommonObjects.soundManager.PlaySE(SoundManager.SE.Use);
         CommonObjects.particleManager.Play(pos.ToWorldPosition(), ParticleManager.Type.Use);

@@ -5,7 +5,7 @@ using UnityEngine;
 using AssetBundles;
 using MoonSharp.Interpreter;
 using Carving;
-using Carving.Extensions;
+using RogueLive.Save;
 
 namespace RogueLive.Events
 {
@@ -380,7 +380,7 @@ namespace RogueLive.Events
 			if (scriptCommand.marker != 0)
 			{
 				param = GameManager.Event.SearchEvent(x =>
-					x.type == EventParam.Type.Marker && (int)x.GetParam(0) == scriptCommand.marker);
+					x.type == Events.Type.Marker && (int)x.GetParam(0) == scriptCommand.marker);
 			}
 
 			var mapObjectParam = CommonObjects.mapObjectTable[scriptCommand.id];
@@ -592,7 +592,7 @@ namespace RogueLive.Events
 
 			if (questParam.learnData.learnID > 0)
 			{
-				if (questParam.learnData.recipe != (int)LearnData.Type.None)
+				if (questParam.learnData.recipe != 0)
 					Utility.PushRecipe(questParam.learnData.learnID);
 				else
 					Utility.PushSkill(questParam.learnData.learnID, questParam.learnData.skillLevel);
@@ -743,7 +743,7 @@ namespace RogueLive.Events
 		IEnumerator ParticleToMarker()
 		{
 			var param = GameManager.Event.SearchEvent(x =>
-				x.type == EventParam.Type.Marker && (int)x.GetParam(0) == scriptCommand.marker);
+				x.type == Events.Type.Marker && (int)x.GetParam(0) == scriptCommand.marker);
 
 			if (param == null)
 			{
@@ -787,7 +787,7 @@ namespace RogueLive.Events
 			if (scriptCommand.marker != 0)
 			{
 				param = GameManager.Event.SearchEvent(x =>
-					x.type == EventParam.Type.Marker && (int)x.GetParam(0) == scriptCommand.marker);
+					x.type == Events.Type.Marker && (int)x.GetParam(0) == scriptCommand.marker);
 			}
 
 			yield return new WaitForSeconds(0.2f);
@@ -795,7 +795,7 @@ namespace RogueLive.Events
 			var itemParam = CommonObjects.itemTable[triggerObj.ID];
 			if (itemParam == null ||
 				!itemParam[ItemTable.Flag.Equip] ||
-				itemParam.stack != (int)ItemTable.Stack.None ||
+				itemParam.stack != 0 ||
 				triggerObj.info.state.power < ParamTable.PowerMax)
 			{
 				CommonObjects.soundManager.PlaySE(SoundManager.SE.Miss);
@@ -882,7 +882,7 @@ namespace RogueLive.Events
 			if (scriptCommand.marker != 0)
 			{
 				param = GameManager.Event.SearchEvent(x =>
-					x.type == EventParam.Type.Marker && (int)x.GetParam(0) == scriptCommand.marker);
+					x.type == Events.Type.Marker && (int)x.GetParam(0) == scriptCommand.marker);
 			}
 
 			var req = CommonObjects.itemSetTable.DropItemSet(
