@@ -6,6 +6,7 @@ using UnityEngine;
 
 namespace UnityEngine.UI
 {
+    [RequireComponent(typeof(RectTransform))]
     public abstract class Graphic : MonoBehaviour
     {
         public Color color = Color.white;

@@ -5,6 +5,7 @@ using UnityEngine;
 
 namespace UnityEngine.UI
 {
+    [RequireComponent(typeof(RectTransform))]
     public class ScrollRect : MonoBehaviour
     {
         public RectTransform content;

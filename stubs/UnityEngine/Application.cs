@@ -17,9 +17,10 @@ namespace UnityEngine
         public static string productName => Attr<AssemblyProductAttribute>()?.Product ?? "";
         public static string version => Attr<AssemblyInformationalVersionAttribute>()?.InformationalVersion ?? "";
         public static string identifier => "com." + companyName + "." + productName;
-        /// <summary>Like Unity on Linux: ~/.config/unity3d/&lt;company&gt;/&lt;product&gt;, unless the host points it elsewhere.</summary>
-        public static string persistentDataPath => Host.PersistentDataPath ?? Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".config", "unity3d", companyName, productName);
+        /// <summary>Like Unity on Linux: ~/.config/unity3d/&lt;company&gt;/&lt;product&gt;, unless the host points it elsewhere;
+        /// the folder exists, as Unity makes it.</summary>
+        public static string persistentDataPath => Directory.CreateDirectory(Host.PersistentDataPath ?? Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".config", "unity3d", companyName, productName)).FullName;
         public static bool isEditor => false;
         /// <summary>This is not a store-installed build: always false.</summary>
         public static bool genuine => false;

@@ -87,6 +87,16 @@ namespace UnityEngine
     {
         public static Object Load(string path) => AssetFiles.Load(AssetFiles.ResourcesDir, path, typeof(Object));
         public static T Load<T>(string path) where T : Object => AssetFiles.Load(AssetFiles.ResourcesDir, path, typeof(T)) as T;
+        /// <summary>Every asset of the type in the folder Resources/path (MoonSharp's Unity script loader asks for it).</summary>
+        public static Object[] LoadAll(string path, Type systemTypeInstance)
+        {
+            var list = new List<Object>();
+            string dir = Path.Combine(AssetFiles.ResourcesDir, path);
+            if (Directory.Exists(dir))
+                foreach (var f in Directory.GetFiles(dir))
+                    if (AssetFiles.Load(dir, Path.GetFileNameWithoutExtension(f), systemTypeInstance) is Object o && !list.Contains(o)) list.Add(o);
+            return list.ToArray();
+        }
         public static ResourceRequest LoadAsync<T>(string path) where T : Object => new ResourceRequest { asset = Load<T>(path) };
         public static AsyncOperation UnloadUnusedAssets() => new AsyncOperation();
     }

@@ -9,7 +9,6 @@ namespace UnityEngine
     {
         static void Write(LogType type, object message) => Host.Log?.Invoke(type, message?.ToString() ?? "Null");
         public static void Log(object message) => Write(LogType.Log, message);
-        public static void LogWarning(object message) => Write(LogType.Warning, message);
         public static void LogError(object message) => Write(LogType.Error, message);
         public static void LogException(Exception exception) => Write(LogType.Exception, exception);
     }

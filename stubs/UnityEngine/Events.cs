@@ -33,9 +33,6 @@ namespace UnityEngine.Events
 
         protected abstract Type[] ArgumentTypes { get; }
 
-        public int GetPersistentEventCount() => m_calls.Count;
-        public string GetPersistentMethodName(int index) => m_calls[index].methodName;
-        public Object GetPersistentTarget(int index) => m_calls[index].target;
         public void RemoveAllListeners() => runtime.Clear();
 
         // a method by name whose parameters are accepted (null: any parameter of a kind the inspector offers)

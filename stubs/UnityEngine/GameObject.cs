@@ -49,7 +49,6 @@ namespace UnityEngine
             m_active = value;
             Engine.Refresh(this);
         }
-        public bool CompareTag(string tag) => this.tag == tag;
 
         public Component AddComponent(Type componentType)
         {
@@ -62,7 +61,11 @@ namespace UnityEngine
                 if (transform is RectTransform rt) return rt;
                 c = transform.ToRect();
             }
-            else c = Attach((Component)Activator.CreateInstance(componentType, true));
+            else
+            {
+                c = Attach((Component)Activator.CreateInstance(componentType, true));
+                Ser.FillNulls(c, 0);
+            }
             if (!asset) Engine.Refresh(c);
             return c;
         }
@@ -85,6 +88,7 @@ namespace UnityEngine
             var all = GetComponentsInChildren<T>(includeInactive);
             return all.Length > 0 ? all[0] : default;
         }
+        /// <summary>This object is always searched; below it, inactive objects (and what they hold) only when asked.</summary>
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
             var list = new List<T>();
@@ -93,17 +97,10 @@ namespace UnityEngine
         }
         static void Collect<T>(Transform t, List<T> list, bool includeInactive)
         {
-            if (!includeInactive && !t.m_go.activeInHierarchy) return;
             foreach (var c in t.m_go.components) if (c is T x && !c.destroyed) list.Add(x);
-            foreach (var child in t.m_children) Collect(child, list, includeInactive);
+            foreach (var child in t.m_children)
+                if (includeInactive || child.m_go.m_active) Collect(child, list, includeInactive);
         }
-        public T GetComponentInParent<T>()
-        {
-            for (var t = transform; t != null; t = t.m_parent)
-                if (t.m_go.activeInHierarchy && t.m_go.GetComponent<T>() is T c && c != null) return c;
-            return default;
-        }
-
         /// <summary>An active object by name, or by path "a/b" from a root.</summary>
         public static GameObject Find(string name)
         {

@@ -54,6 +54,9 @@ namespace UnityEngine
             AssetBundles.AssetBundleManager.Reset();
         }
 
+        /// <summary>Every live game object (the start program prints the texts on screen from them).</summary>
+        public static GameObject[] Objects => Engine.objects.FindAll(o => !o.destroyed).ToArray();
+
         static Assembly game;
         /// <summary>The game assembly (Assembly-CSharp).</summary>
         internal static Assembly GameAssembly

@@ -55,7 +55,7 @@ namespace UnityEngine
             if (t == typeof(float)) { sb.Append(((float)v).ToString("R", CultureInfo.InvariantCulture)); return; }
             if (t == typeof(double)) { sb.Append(((double)v).ToString("R", CultureInfo.InvariantCulture)); return; }
             if (t.IsPrimitive) { sb.Append(Convert.ToString(v, CultureInfo.InvariantCulture)); return; }
-            if (t.IsArray || v is IList)
+            if (Ser.IsCollection(t))
             {
                 sb.Append('[');
                 var e = Ser.ElementType(t);
@@ -97,7 +97,7 @@ namespace UnityEngine
             if (t == typeof(float)) return e.GetSingle();
             if (t == typeof(double)) return e.GetDouble();
             if (t.IsPrimitive) return Convert.ChangeType(e.GetDecimal(), t, CultureInfo.InvariantCulture);
-            if (t.IsArray || (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(System.Collections.Generic.List<>)))
+            if (Ser.IsCollection(t))
             {
                 var et = Ser.ElementType(t);
                 var items = new System.Collections.Generic.List<object>();

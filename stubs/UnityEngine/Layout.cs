@@ -7,11 +7,13 @@
 //   "components": [ { "TypeName": { "field": value, ... } }, ... ]         (in order; "enabled": false disables a Behaviour)
 //   "children": [ node, ... ]
 //   "prefab": "Sub/Window"  (+ optional "bundle": "prefabs"): this node is that layout file, built in place (nested
-//        prefab); the path is relative to this file's folder, or to AssetBundles/<bundle>/. Keys name, tag, layer,
-//        active, position, euler, scale given beside it override the nested root's.
+//        prefab); the path is relative to this file's folder, or to AssetBundles/<bundle>/. Keys given beside it apply
+//        to the nested root: name, tag, layer, active, position, euler, scale override; components listed are set on
+//        the nested root's own (or added); children are added.
 // A "Transform" or "RectTransform" entry sets the object's transform (RectTransform replaces the Transform).
 // A component type already added by [RequireComponent] is set in place rather than added twice.
-// Type names: full name (Namespace.Outer+Inner) or short name when unique, over Assembly-CSharp and the stand-ins.
+// Type names: full name (Namespace.Outer+Inner) or short name when unique among the components (or, after "type",
+// the UnityEngine.Objects) of Assembly-CSharp and the stand-ins.
 // Field values (public and [SerializeField] fields as Unity serializes them; the stand-in's own types also by
 // settable property name):
 //   numbers, strings, true/false; enums by name ("A, B" for flags) or number;
@@ -19,7 +21,8 @@
 //     a Color may also be "#RRGGBB" or "#RRGGBBAA";
 //   arrays and List<T>: [ ... ];
 //   object of the same file: "Path/To/Obj" or { "path": "Path/To/Obj" } (+ "type": "Comp" for a component of
-//     another type than the field's); "" is the file's root; in a scene the path starts with a root's name;
+//     another type than the field's); from the file's root ("" is the root; in a scene the path starts with a root's
+//     name), or else from the object holding the component;
 //   asset: { "bundle": "sounds", "asset": "Click" } or { "resources": "CommonObjects" } (+ optional "type");
 //   a UnityEvent (any field deriving from UnityEventBase): [ { "target": "Path", "type": "Comp", "method": "OnClick",
 //     "arg": 3 } ] — persistent listeners; "arg" (int/float/string/bool or an object reference) is converted to the
@@ -39,7 +42,7 @@ namespace UnityEngine
 {
     internal static class Layout
     {
-        class Work { public object target; public JsonElement fields; public GameObject root; public string file; }
+        class Work { public Component target; public JsonElement fields; public GameObject root; public string file; }
 
         class Ctx
         {
@@ -84,18 +87,21 @@ namespace UnityEngine
             return null;
         }
 
-        internal static Type ResolveType(string name)
+        // short names count only among types deriving from baseType (components, or UnityEngine.Object for references)
+        static Type ResolveType(string name, Type baseType, string file)
         {
-            if (types.TryGetValue(name, out var t)) return t;
+            string key = name + "|" + baseType.Name;
+            if (types.TryGetValue(key, out var t)) return t;
             var found = new List<Type>();
             foreach (var a in new[] { Host.GameAssembly, Ser.standIn })
                 if (a != null)
                     foreach (var x in a.GetTypes())
-                        if (x.FullName == name || x.FullName.Replace('+', '.') == name) { found.Clear(); found.Add(x); goto done; }
+                        if (!baseType.IsAssignableFrom(x)) continue;
+                        else if (x.FullName == name || x.FullName.Replace('+', '.') == name) { found.Clear(); found.Add(x); goto done; }
                         else if (x.Name == name) found.Add(x);
             done:
-            if (found.Count != 1) throw new FormatException(found.Count == 0 ? "Unknown type " + name : "Ambiguous type name " + name + ": give its full name");
-            return types[name] = found[0];
+            if (found.Count != 1) throw new FormatException(file + ": " + (found.Count == 0 ? "unknown type " : "ambiguous type name (give the full name) ") + name);
+            return types[key] = found[0];
         }
 
         static string Str(JsonElement e, string key) => e.ValueKind == JsonValueKind.Object && e.TryGetProperty(key, out var v) ? v.GetString() : null;
@@ -131,14 +137,13 @@ namespace UnityEngine
                     case "prefab": case "bundle": case "components": case "children": break;
                     default: throw new FormatException(file + ": unknown key " + p.Name);
                 }
-            if (prefab != null) return go;
             if (node.TryGetProperty("components", out var comps))
             {
                 var listed = new List<Component>();
                 foreach (var entry in comps.EnumerateArray())
                     foreach (var p in entry.EnumerateObject())
                     {
-                        Type t = ResolveType(p.Name);
+                        Type t = ResolveType(p.Name, typeof(Component), file);
                         Component c = go.GetComponent(t);
                         if (t == typeof(RectTransform) && !(go.transform is RectTransform)) c = go.transform.ToRect();
                         if (c == null || listed.Contains(c)) c = go.AddComponent(t);
@@ -161,13 +166,13 @@ namespace UnityEngine
                     foreach (var p in w.fields.EnumerateObject())
                     {
                         if (p.Name == "enabled" && w.target is Behaviour b) { b.m_enabled = p.Value.GetBoolean(); continue; }
-                        SetMember(w.target, p.Name, p.Value, new Scope { ctx = ctx, root = w.root }, w.file);
+                        SetMember(w.target, p.Name, p.Value, new Scope { ctx = ctx, root = w.root, self = w.target.m_go }, w.file);
                     }
                 if (!(w.target is Transform)) Ser.FillNulls(w.target, 0);
             }
         }
 
-        class Scope { public Ctx ctx; public GameObject root; }
+        class Scope { public Ctx ctx; public GameObject root, self; }
 
         static void SetMember(object target, string name, JsonElement v, Scope scope, string file)
         {
@@ -191,7 +196,7 @@ namespace UnityEngine
             if (t == typeof(double)) return v.GetDouble();
             if (t.IsPrimitive) return Convert.ChangeType(v.GetInt64(), t);
             if (typeof(UnityEventBase).IsAssignableFrom(t)) return Event(v, t, scope, file);
-            if (t.IsArray || (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)))
+            if (Ser.IsCollection(t))
             {
                 var e = Ser.ElementType(t);
                 var items = new List<object>();
@@ -228,6 +233,7 @@ namespace UnityEngine
                 foreach (var r in scope.ctx.sceneRoots)
                     if (r.m_name == first) { found = i < 0 ? r.transform : r.transform.Find(path.Substring(i + 1)); if (found != null) break; }
             }
+            if (found == null && path != "") found = scope.self.transform.Find(path);
             if (found == null) throw new FormatException(file + ": no object at path '" + path + "'");
             return found.m_go;
         }
@@ -235,7 +241,7 @@ namespace UnityEngine
         static Object Ref(JsonElement v, Type t, Scope scope, string file)
         {
             string typeName = Str(v, "type");
-            Type want = typeName != null ? ResolveType(typeName) : t;
+            Type want = typeName != null ? ResolveType(typeName, typeof(Object), file) : t;
             string path = v.ValueKind == JsonValueKind.String ? v.GetString() : Str(v, "path") ?? Str(v, "target");
             Object result;
             if (path != null)

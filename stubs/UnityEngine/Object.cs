@@ -17,7 +17,6 @@ namespace UnityEngine
             get { return this is Component c ? c.m_go.m_name : m_name; }
             set { if (this is Component c) c.m_go.m_name = value; else m_name = value; }
         }
-        public int GetInstanceID() => id;
         public override string ToString() => IsNull(this) ? "null" : name + " (" + GetType().FullName + ")";
         public override bool Equals(object other) => other is Object o ? this == o : other == null && IsNull(this);
         public override int GetHashCode() => id;

@@ -24,7 +24,7 @@ namespace UnityEngine
             {
                 var declared = new List<FieldInfo>();
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    if (!f.IsInitOnly && (f.Attributes & FieldAttributes.NotSerialized) == 0 && Supported(f.FieldType)
+                    if (!f.IsInitOnly && !f.IsDefined(typeof(NonSerializedAttribute), false) && Supported(f.FieldType)
                         && (f.IsPublic || t.Assembly == standIn || f.IsDefined(typeof(SerializeField), false)))
                         declared.Add(f);
                 list.InsertRange(0, declared);
@@ -32,7 +32,7 @@ namespace UnityEngine
             return cache[type] = list.ToArray();
         }
 
-        static bool IsCollection(Type t) => t.IsArray || (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>));
+        internal static bool IsCollection(Type t) => t.IsArray || (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>));
 
         internal static bool Supported(Type t)
         {

@@ -1,0 +1,114 @@
+// テストの起動と操作: host と同じ最初のシーン (SceneInit と StartScene) から始め、ストアの確認
+// ("Please re-install") まで進めたあと、確認が通った時と同じく CommonObjects.init を立てて先へ進める。
+// init を反射で立てるのはこのテスト用の補助だけで、ゲームにも代役にもその道はない。
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace RogueLive.Tests
+{
+	public static class Game
+	{
+		public static readonly string Scenes = Path.Combine(AppContext.BaseDirectory, "Scenes");
+		public static readonly string DataPath = Path.Combine(Path.GetTempPath(), "roguelive-tests-" + Environment.ProcessId);
+		static bool started;
+
+		// 起動してストアの確認で止まるまで (init は立てない)
+		public static void Boot(string assetRoot = null)
+		{
+			Host.Reset();
+			SetInit(false);
+			Host.AssetRoot = assetRoot ?? Path.Combine(AppContext.BaseDirectory, "assets");
+			Host.ScreenWidth = 1080;
+			Host.ScreenHeight = 1920;
+			Host.DeltaTime = 1f / 30f;
+			Host.PersistentDataPath = DataPath;
+			Host.SceneFolders.Clear();
+			Host.SceneFolders.Add(Scenes);
+			Host.Log = (type, text) => { if (type != LogType.Log) Console.Error.WriteLine("[" + type + "] " + text); };
+			started = false;
+			var start = new GameObject("Start");
+			start.AddComponent<SceneInit>();
+			start.AddComponent<StartScene>();
+			Step(2);
+		}
+
+		// 起動してストアの確認の後ろから、タイトルまで (一つのプロセスで一度)
+		public static void Start()
+		{
+			if (started) return;
+			Boot();
+			Until(() => Log().Contains("Please re-install"));
+			SetInit(true);
+			Until(() => Host.Objects.Any(o => o.GetComponent<Title.TitleManager>() != null));
+			started = true;
+		}
+
+		static void SetInit(bool value) => typeof(CommonObjects).GetProperty("init").SetValue(null, value);
+
+		// シーンを読み込む (テストのシーンのフォルダを先に探す)
+		public static void LoadScene(string bundle, string scene, params string[] folders)
+		{
+			Start();
+			Host.SceneFolders.Clear();
+			foreach (var f in folders) Host.SceneFolders.Add(Path.Combine(Scenes, f));
+			Host.SceneFolders.Add(Scenes);
+			AssetCache.LoadLevelAsync(bundle, scene);
+			Step(2);
+		}
+
+		public static void Step(int frames = 1) => Host.Step(frames);
+
+		// 条件が立つまでフレームを進める
+		public static void Until(Func<bool> done, int max = 3000)
+		{
+			for (int i = 0; !done(); i++)
+			{
+				if (i >= max) Assert.Fail("timed out; messages:\n" + Log());
+				Host.Step();
+			}
+		}
+
+		// メッセージウィンドウの行
+		public static List<string> Lines()
+		{
+			var content = CommonObjects.messageWindow.GetComponentInChildren<ScrollRect>(true).content;
+			var lines = new List<string>();
+			for (int i = 0; i < content.childCount; i++)
+			{
+				var text = content.GetChild(i).GetComponent<TMPro.TMP_Text>();
+				if (text != null && text.gameObject.activeSelf) lines.Add(text.text);
+			}
+			return lines;
+		}
+		public static string Log() => string.Join("\n", Lines());
+
+		// 画面の点をタップ (指を下ろして離す)
+		public static void TapScreen(Vector2 pos)
+		{
+			Host.SetMousePosition(pos);
+			Host.PressMouse(0);
+			Step();
+			Host.ReleaseMouse(0);
+			Step();
+		}
+
+		// ワールドの点をカメラで画面に映してタップ
+		public static void Tap(Vector3 world) =>
+			TapScreen(CommonObjects.cameraController.mainCamera.WorldToScreenPoint(world));
+
+		// ボタンを押す
+		public static void Press(Component c)
+		{
+			c.GetComponent<Button>().onClick.Invoke();
+			Step();
+		}
+		public static void Press(string path) => Press(GameObject.Find(path).transform);
+	}
+}
