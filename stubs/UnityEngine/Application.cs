@@ -26,9 +26,9 @@ namespace UnityEngine
         public static bool genuine => false;
         public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
         public static int targetFrameRate { get; set; } = -1;
-        /// <summary>Opens nothing.</summary>
-        public static void OpenURL(string url) { }
-        internal static void Reset() { targetFrameRate = -1; QualitySettings.vSyncCount = 1; }
+        /// <summary>Opens nothing; the URL asked for is kept in Host.OpenedURLs.</summary>
+        public static void OpenURL(string url) { Host.OpenedURLs.Add(url); }
+        internal static void Reset() { targetFrameRate = -1; QualitySettings.vSyncCount = 1; Host.OpenedURLs.Clear(); }
     }
 
     public static class Screen

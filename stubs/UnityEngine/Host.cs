@@ -19,6 +19,8 @@ namespace UnityEngine
         public static string PersistentDataPath { get; set; }
         /// <summary>Time.deltaTime of every frame.</summary>
         public static float DeltaTime { get; set; } = 1f / 60f;
+        /// <summary>URLs the game asked Application.OpenURL to open, in order (nothing is opened).</summary>
+        public static List<string> OpenedURLs { get; } = new List<string>();
         /// <summary>Receives Debug.Log* output (default: standard error).</summary>
         public static Action<LogType, string> Log { get; set; } = (type, text) => Console.Error.WriteLine("[" + type + "] " + text);
 

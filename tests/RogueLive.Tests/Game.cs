@@ -110,5 +110,85 @@ namespace RogueLive.Tests
 			Step();
 		}
 		public static void Press(string path) => Press(GameObject.Find(path).transform);
+
+		// ゲームのコルーチンを CommonObjects で動かし, 終わるまでフレームを進める
+		public static void Run(System.Collections.IEnumerator routine, int max = 3000)
+		{
+			bool done = false;
+			System.Collections.IEnumerator Wrap() { yield return routine; done = true; }
+			CommonObjects.messageWindow.StartCoroutine(Wrap());
+			Until(() => done, max);
+		}
+
+		// 新しいゲームと同じ手順でマップに入り (TitleManager.OnClickDecide と NewGame)、入力待ちまで進める。
+		// entry はマップの MapIn イベントの番号 (Map0001: 1 = 村, 2 = 野原)
+		public static void EnterMap(int mapId = 1, params string[] folders) => EnterMap(mapId, 1, folders);
+		public static void EnterMap(int mapId, int entry, params string[] folders)
+		{
+			Start();
+			Host.SceneFolders.Clear();
+			foreach (var f in folders) Host.SceneFolders.Add(Path.Combine(Scenes, f));
+			Host.SceneFolders.Add(Scenes);
+			var save = CommonObjects.saveManager;
+			save.Reset();
+			save.commonData.currentSlot = 0;
+			save.saveData.player.name = save.saveData.player.simpleName = save.saveData.player.nickname = "テスト";
+			save.saveData.player.male = true;
+			save.saveData.challengeLevel = 0;
+			CommonObjects.Reset();
+			CommonObjects.cameraController.enable = true;
+			CommonObjects.cameraController.cameraRotate = new Vector3(40, 0, 0); // タイトルが決める向きと距離
+			CommonObjects.cameraController.CameraDistance = 8;
+			CommonObjects.MoveMap();
+			CommonObjects.mapBackupData.mapID = mapId;
+			CommonObjects.mapBackupData.campID = 0;
+			CommonObjects.mapBackupData.mapEntryID = entry;
+			save.saveData.mapID = mapId;
+			UnityEngine.Random.InitState(1); // 乱数は毎回同じ並びから
+			var map = CommonObjects.mapTable[mapId];
+			AssetCache.LoadLevelAsync(map.bundle, string.Format("Map{0:d4}", map.id), false);
+			Step();
+			Until(Idle);
+		}
+
+		// マップが入力待ち (GameManager のフローの先頭が JobInput で, メッセージのタップ待ちでもない)
+		public static bool Idle()
+		{
+			if (!GameManager.Initialized || GameManager.WaitTouch) return false;
+			var gm = typeof(GameManager).GetField("instance", Flags).GetValue(null);
+			var flow = (Carving.JobFlow)typeof(GameManager).GetField("flow", Flags).GetValue(gm);
+			return flow.Count > 0 && flow[0].Method.Name == "JobInput";
+		}
+		const System.Reflection.BindingFlags Flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Instance;
+
+		// ワールドの点を長押し (マウスの右クリック: TouchInput の LongPressing)
+		public static void LongTap(Vector3 world)
+		{
+			Host.SetMousePosition(CommonObjects.cameraController.mainCamera.WorldToScreenPoint(world));
+			Host.PressMouse(1);
+			Step();
+			Host.ReleaseMouse(1);
+			Step();
+		}
+
+		// EventTrigger のついた UI (かばんのボタン, コンパス) を押して離す
+		public static void PressTrigger(Component c)
+		{
+			var trigger = c.GetComponent<UnityEngine.EventSystems.EventTrigger>();
+			trigger.OnPointerDown(new UnityEngine.EventSystems.PointerEventData());
+			Step();
+			trigger.OnPointerUp(new UnityEngine.EventSystems.PointerEventData());
+			Step();
+		}
+
+		// タップ待ちのメッセージをタップで送り, done (なければ Idle) になるまで進める
+		public static void Advance(Func<bool> done = null)
+		{
+			Until(() =>
+			{
+				if (GameManager.WaitTouch) TapScreen(new Vector2(540, 1500));
+				return !GameManager.WaitTouch && (done ?? Idle)();
+			});
+		}
 	}
 }

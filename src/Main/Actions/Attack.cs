@@ -193,25 +193,7 @@ namespace RogueLive.Actions
             if (obj.RunningTurn())
                 return true;
 
-            if (obj.IsPlayer)
-            {
-                switch (GetMotion())
-                {
-                    case MapObjectTable.Flag.Slash:
-                        (obj as CharacterObject).TriggerAnimation("Slash");
-                        break;
-                    case MapObjectTable.Flag.Sting:
-                        (obj as CharacterObject).TriggerAnimation("Sting");
-                        break;
-                    default:
-                        (obj as CharacterObject).TriggerAnimation("Strike");
-                        break;
-                }
-            }
-            else
-            {
-                (obj as CharacterObject).TriggerAnimation("Attack");
-            }
+            (obj as CharacterObject).TriggerAnimation("Attack");
 
             return false;
         }

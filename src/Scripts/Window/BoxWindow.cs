@@ -440,6 +440,8 @@ namespace RogueLive
                 CommonObjects.messageWindow.PushPlayer("補充できない");
                 CommonObjects.soundManager.PlaySE(SoundManager.SE.Click);
             }
+            CreateList();
+            SortItems();
             UpdateList();
             SelectItem(selectedIndex);
         }

@@ -78,6 +78,7 @@ namespace RogueLive.Actions
 			{
 				GameManager.Map.MoveMapObject( obj, obj.pos, obj.pos, obj.GetTurnBox( obj.dir ), stb );
 
+				decide = GetAction(); // その場の旋回は旋回イベントを起こす
 				StartRotate( targetDir );
 				return true;
 			}

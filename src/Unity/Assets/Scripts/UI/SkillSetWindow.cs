@@ -150,6 +150,7 @@ namespace RogueLive
             if (change)
             {
                 GameManager.Player.ResetSkillEffect();
+                change = false; // 反映済み
             }
             gameObject.SetActive(false);
         }
