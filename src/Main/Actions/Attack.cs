@@ -193,7 +193,25 @@ namespace RogueLive.Actions
             if (obj.RunningTurn())
                 return true;
 
-            (obj as CharacterObject).TriggerAnimation("Attack");
+            if (obj.IsPlayer)
+            {
+                switch (GetMotion())
+                {
+                    case MapObjectTable.Flag.Slash:
+                        (obj as CharacterObject).TriggerAnimation("Slash");
+                        break;
+                    case MapObjectTable.Flag.Sting:
+                        (obj as CharacterObject).TriggerAnimation("Sting");
+                        break;
+                    default:
+                        (obj as CharacterObject).TriggerAnimation("Strike");
+                        break;
+                }
+            }
+            else
+            {
+                (obj as CharacterObject).TriggerAnimation("Attack");
+            }
 
             return false;
         }
