@@ -18,7 +18,6 @@ namespace RogueLive.Tests
 			Loupe = 121, Glasses = 122, Bell = 123, Shovel = 124, Wand = 125, Recipe = 126, Scroll = 127, Gong = 128, Broom = 129;
 		static MapObjectState S(int id) => new MapObjectState { id = id };
 		static void Put(params (int id, int num)[] items) { foreach (var (id, num) in items) ItemBag.AutoPush(S(id), num, null); }
-		static string Text(Component root, string path) => root.transform.Find(path).GetComponent<TMPro.TMP_Text>().text;
 		static void Click(Component root, string path) => Game.Press(root.transform.Find(path));
 		// 一覧の行を選ぶ (選んでいる行をもう一度押すと使うので, 選ばれていなければ押す)
 		static void Select(Component w, int row) => Pick(w, "List/Row" + row);
@@ -85,22 +84,22 @@ namespace RogueLive.Tests
 			Game.Press(Tab("Item"));
 			var w = Window<ItemWindow>();
 			Select(w, 0);
-			Assert.Contains("  6/ 20", Text(w, "Stock"));
-			Assert.Equal("パン", Text(w, "List/Row0/Name"));
-			Assert.Contains(" 3/10", Text(w, "List/Row0/Bag"));
-			Assert.Equal("食べるとスタミナが回復する", Text(w, "Detail/Text"));
-			Assert.Contains("  1/  2", Text(CommonObjects.pageSelecter, "Number"));
+			Assert.Contains("  6/ 20", Game.Text(w, "Stock"));
+			Assert.Equal("パン", Game.Text(w, "List/Row0/Name"));
+			Assert.Contains(" 3/10", Game.Text(w, "List/Row0/Bag"));
+			Assert.Equal("食べるとスタミナが回復する", Game.Text(w, "Detail/Text"));
+			Assert.Contains("  1/  2", Game.Text(CommonObjects.pageSelecter, "Number"));
 
 			// 2ページ目: 6つめのきのえだ
 			Click(CommonObjects.pageSelecter, "Right");
 			Game.Step();
-			Assert.Equal("きのえだ", Text(w, "List/Row0/Name"));
-			Assert.Equal("----", Text(w, "List/Row1/Name"));
+			Assert.Equal("きのえだ", Game.Text(w, "List/Row0/Name"));
+			Assert.Equal("----", Game.Text(w, "List/Row1/Name"));
 			// 捨てる: 個数を選んで決定
 			Click(w, "Trash");
 			var number = CommonObjects.numberSelecter;
 			Assert.True(number.operating);
-			Assert.Equal("きのえだを捨てる個数", Text(number, "Title"));
+			Assert.Equal("きのえだを捨てる個数", Game.Text(number, "Title"));
 			Click(number, "Step+1");
 			Click(number, "Decide");
 			Game.Step();
@@ -111,14 +110,14 @@ namespace RogueLive.Tests
 			Click(CommonObjects.pageSelecter, "Top");
 			Game.Step();
 			Click(w, "Sort");
-			Assert.Equal("やくそう", Text(w, "List/Row0/Name"));
+			Assert.Equal("やくそう", Game.Text(w, "List/Row0/Name"));
 
 			// ひらいている間にショートカットを押すと選んだアイテムを設定, 長押しで解除
 			var slot = CommonObjects.shortcut.transform.Find("Slot0");
 			Game.PressTrigger(slot);
 			Assert.EndsWith("やくそうをショートカット1に設定", Game.Log());
 			Assert.Equal(Save.Shortcut.Type.Item, CommonObjects.saveManager.saveData.shortcut[0].type);
-			Assert.Equal("やくそ", Text(slot, "Label"));
+			Assert.Equal("やくそ", Game.Text(slot, "Label"));
 			var trigger = slot.GetComponent<UnityEngine.EventSystems.EventTrigger>();
 			trigger.OnPointerDown(new UnityEngine.EventSystems.PointerEventData());
 			Game.Until(() => Game.Log().EndsWith("ショートカットを解除"));
@@ -136,7 +135,7 @@ namespace RogueLive.Tests
 
 			// もつ: かばんから出して持ち上げる (ステップは進まない)
 			Bag();
-			Assert.Equal("パン", Text(w, "List/Row1/Name"));     // 並びは やくそう, パン, ...
+			Assert.Equal("パン", Game.Text(w, "List/Row1/Name"));     // 並びは やくそう, パン, ...
 			Select(w, 1);
 			Click(w, "Lift");
 			Game.Until(() => !Menu.operating);
@@ -156,15 +155,15 @@ namespace RogueLive.Tests
 			Game.Press(Tab("Rare"));
 			var w = Window<RareWindow>();
 			Select(w, 0);
-			Assert.Equal("たね", Text(w, "List/Row0/Name"));
-			Assert.Contains("  2/ 10", Text(w, "List/Row0/Stack"));
-			Assert.Equal("能力をひとつ上げる", Text(w, "Detail/Text"));
+			Assert.Equal("たね", Game.Text(w, "List/Row0/Name"));
+			Assert.Contains("  2/ 10", Game.Text(w, "List/Row0/Stack"));
+			Assert.Equal("能力をひとつ上げる", Game.Text(w, "Detail/Text"));
 			Assert.Equal(Color.gray, w.transform.Find("Use/Label").GetComponent<TMPro.TMP_Text>().color);
 			Click(w, "Use");
 			Assert.EndsWith("たねを使えなかった</color>", Game.Log());
 			Click(w, "Sort");                                        // 貴重品は ID 順
 			Assert.Equal(new[] { "きんか", "たね", "ふえ", "カギ", "----" },
-				Enumerable.Range(0, 5).Select(i => Text(w, "List/Row" + i + "/Name")));
+				Enumerable.Range(0, 5).Select(i => Game.Text(w, "List/Row" + i + "/Name")));
 
 			// 持ち上げている間は使えない
 			Game.Press(Tab("Item"));
@@ -194,7 +193,7 @@ namespace RogueLive.Tests
 			Game.Press(w.transform.Find("List/Row0"));               // 選んでいる行をもう一度押すと使う
 			Game.Until(() => CommonObjects.choicesSelecter.gameObject.activeSelf);
 			Assert.False(Menu.operating);
-			Assert.Equal("300CB払ってキャンプに戻りますか？", Text(CommonObjects.choicesSelecter, "Title"));
+			Assert.Equal("300CB払ってキャンプに戻りますか？", Game.Text(CommonObjects.choicesSelecter, "Title"));
 			// いいえ: そのまま
 			Click(CommonObjects.choicesSelecter, "Choices/Choice1");
 			Game.Until(Game.Idle);
@@ -226,8 +225,8 @@ namespace RogueLive.Tests
 			Game.Press(Tab("Equip"));
 			var w = Window<EquipWindow>();
 			var parts = Window<EquipPartsWindow>();
-			Assert.Equal("----", Text(w, "List/Weapon/Name"));
-			Assert.Equal("打撃:", Text(w, "Params/Param7/Name"));
+			Assert.Equal("----", Game.Text(w, "List/Weapon/Name"));
+			Assert.Equal("打撃:", Game.Text(w, "Params/Param7/Name"));
 
 			// 部位を選んで「かえる」, 一覧から選んで「そうび」
 			void Choose(string slot, int row)
@@ -240,11 +239,11 @@ namespace RogueLive.Tests
 			void Equip(string slot, int row) { Choose(slot, row); Game.Until(() => w.gameObject.activeSelf); }
 			Pick(w, "List/Weapon");
 			Click(w, "Change");
-			Assert.Equal("武器を選んでください", Text(parts, "Parts"));
-			Assert.Equal(new[] { "こんぼう", "----" }, new[] { Text(parts, "List/Row0/Name"), Text(parts, "List/Row1/Name") });
+			Assert.Equal("武器を選んでください", Game.Text(parts, "Parts"));
+			Assert.Equal(new[] { "こんぼう", "----" }, new[] { Game.Text(parts, "List/Row0/Name"), Game.Text(parts, "List/Row1/Name") });
 			Click(parts, "Back");
 			Equip("Weapon", 0);
-			Assert.Equal("こんぼう", Text(w, "List/Weapon/Name"));
+			Assert.Equal("こんぼう", Game.Text(w, "List/Weapon/Name"));
 			Assert.NotNull(Player.gameObject.transform.Find("Avatar/Armature/body/chest/shoulder_R/upper_arm_R/forearm_R/hand_R/Club(Clone)"));
 			Equip("Head", 0);
 			Equip("Body", 0);
@@ -254,18 +253,18 @@ namespace RogueLive.Tests
 			Assert.EndsWith("同じアクセサリーは装備できない</color>", Game.Log());
 			Click(parts, "Back");
 			Assert.Equal(new[] { "こんぼう", "ぼうし", "ぬののふく", "ゆびわ", "----" },
-				new[] { "Weapon", "Head", "Body", "Accessory1", "Accessory2" }.Select(n => Text(w, "List/" + n + "/Name")));
+				new[] { "Weapon", "Head", "Body", "Accessory1", "Accessory2" }.Select(n => Game.Text(w, "List/" + n + "/Name")));
 			Assert.Equal(2, CommonObjects.itemBag.Count);               // ゆびわとパン
 			Assert.Equal(1, CommonObjects.Records.ChangeWeaponNum);
 			Assert.Equal(strike + 5, Player.status[Status.ExtendParameters.StrikeAttack]);
 			Assert.Equal(life + 20, Player.status[Status.ExtendParameters.Life]);
 			Pick(w, "List/Weapon");
-			Assert.Contains("(  +5)", Text(w, "Params/Param7/Num"));   // 武器を選ぶと武器の分
+			Assert.Contains("(  +5)", Game.Text(w, "Params/Param7/Num"));   // 武器を選ぶと武器の分
 
 			// はずすと かばんに戻る
 			Pick(w, "List/Accessory1");
 			Click(w, "Remove");
-			Assert.Equal("----", Text(w, "List/Accessory1/Name"));
+			Assert.Equal("----", Game.Text(w, "List/Accessory1/Name"));
 			Assert.Equal(2, CommonObjects.itemBag.CountNum(S(Ring), null));
 			Assert.Equal(life, Player.status[Status.ExtendParameters.Life]);
 			Bag();
@@ -282,7 +281,7 @@ namespace RogueLive.Tests
 			var w = Window<SkillWindow>();
 			CommonObjects.saveManager.saveData.skillSort = 4;               // 次の並びは戦闘から
 			Click(w, "Sort");
-			Assert.Equal(new[] { "つよいいちげき", "いやし", "たいりょく", "----" }, Enumerable.Range(0, 4).Select(i => Text(w, "List/Row" + i + "/Name")));
+			Assert.Equal(new[] { "つよいいちげき", "いやし", "たいりょく", "----" }, Enumerable.Range(0, 4).Select(i => Game.Text(w, "List/Row" + i + "/Name")));
 			Select(w, 2);
 			Assert.Equal(Color.grey, w.transform.Find("Use/Label").GetComponent<TMPro.TMP_Text>().color);   // パッシブは使えない
 			Click(w, "Use");
@@ -291,7 +290,7 @@ namespace RogueLive.Tests
 			// 0ステップ: メニューが閉じてもステップは進まない
 			var step = CommonObjects.Step;
 			Select(w, 1);
-			Assert.Contains("スピリット:</mspace><mspace=1.3em> 20/", Text(w, "Detail/Text"));
+			Assert.Contains("スピリット:</mspace><mspace=1.3em> 20/", Game.Text(w, "Detail/Text"));
 			Click(w, "Use");
 			Game.Until(() => !Menu.operating);
 			Game.Until(Game.Idle);
@@ -307,7 +306,7 @@ namespace RogueLive.Tests
 			Assert.Contains("テストはつよいいちげきを発動", Game.Log());
 			Assert.Equal(step + 1, CommonObjects.Step);
 			Bag();
-			Assert.Contains("  3", Text(w, "List/Row0/CoolTime"));
+			Assert.Contains("  3", Game.Text(w, "List/Row0/CoolTime"));
 			Bag();
 		}
 
@@ -321,8 +320,8 @@ namespace RogueLive.Tests
 			Game.Press(Tab("Craft"));
 			var w = Window<CraftWindow>();
 			Select(w, 0);
-			Assert.Equal("こんぼう", Text(w, "List/Row0/Name"));
-			Assert.Contains("きのえだ</mspace> <mspace=1.3em> 2/ 1", Text(w, "Detail/Text"));
+			Assert.Equal("こんぼう", Game.Text(w, "List/Row0/Name"));
+			Assert.Contains("きのえだ</mspace> <mspace=1.3em> 2/ 1", Game.Text(w, "Detail/Text"));
 			Click(w, "Craft");
 			Assert.EndsWith("材料がたりない</color>", Game.Log());
 			Assert.False(CommonObjects.numberSelecter.operating);
@@ -333,9 +332,9 @@ namespace RogueLive.Tests
 			var stamina = Player.Stamina;
 			Game.Press(w.transform.Find("List/Row0"));                      // 選んでいる行をもう一度押す
 			var number = CommonObjects.numberSelecter;
-			Assert.Equal("こんぼうの生産個数", Text(number, "Title"));
+			Assert.Equal("こんぼうの生産個数", Game.Text(number, "Title"));
 			Click(number, "Step+10");
-			Assert.Contains("  2/  2", Text(number, "Number"));
+			Assert.Contains("  2/  2", Game.Text(number, "Number"));
 			Click(number, "Decide");
 			Game.Until(() => !Menu.operating);
 			Game.Until(Game.Idle);
@@ -378,7 +377,7 @@ namespace RogueLive.Tests
 			shortcuts[1] = new Save.Shortcut { type = Save.Shortcut.Type.Skill, id = 2 };
 			shortcuts[5] = new Save.Shortcut { type = Save.Shortcut.Type.Skill, id = 1 };
 			for (int i = 0; i < CommonObjects.shortcut.ShortcutCount; i++) CommonObjects.shortcut.SetShortcut(i);
-			Assert.Equal("パン", Text(CommonObjects.shortcut, "Slot0/Label"));
+			Assert.Equal("パン", Game.Text(CommonObjects.shortcut, "Slot0/Label"));
 
 			var step = CommonObjects.Step;
 			Slot("Slot0");
@@ -398,7 +397,7 @@ namespace RogueLive.Tests
 
 			// 次のページ: セットしていないスキル
 			Slot("Page");
-			Assert.Equal("つよい", Text(CommonObjects.shortcut, "Slot1/Label"));
+			Assert.Equal("つよい", Game.Text(CommonObjects.shortcut, "Slot1/Label"));
 			Slot("Slot1");
 			Assert.EndsWith("つよいいちげきはセットされていない", Game.Log());
 			Slot("Page");
@@ -477,7 +476,7 @@ namespace RogueLive.Tests
 			bool Asking() => choices.gameObject.activeSelf;
 			bool Placed(string name) => GameManager.Map.items.Any(i => !i.Destroyed && i.gameObject.name == name);
 			UseByShortcut(Broom, Asking);
-			Assert.Equal("マップ上に設置したアイテムを全て消去しますか？", Text(choices, "Title"));
+			Assert.Equal("マップ上に設置したアイテムを全て消去しますか？", Game.Text(choices, "Title"));
 			Click(choices, "Choices/Choice1");
 			Game.Until(Game.Idle);
 			Assert.True(Placed("Placed"));

@@ -111,6 +111,12 @@ namespace RogueLive.Tests
 		}
 		public static void Press(string path) => Press(GameObject.Find(path).transform);
 
+		// root の下の path の文字
+		public static string Text(Component root, string path) => root.transform.Find(path).GetComponent<TMPro.TMP_Text>().text;
+
+		// マップの上のキャラクタ (ID で)
+		public static CharacterObject Chara(int id) => GameManager.Map.characters.FirstOrDefault(c => c.ID == id);
+
 		// ゲームのコルーチンを CommonObjects で動かし, 終わるまでフレームを進める
 		public static void Run(System.Collections.IEnumerator routine, int max = 3000)
 		{

@@ -10,8 +10,6 @@ namespace RogueLive.Tests
 	public class MapPartTests
 	{
 		static PlayerObject Player => GameManager.Player;
-		static CharacterObject Chara(int id) => GameManager.Map.characters.FirstOrDefault(c => c.ID == id);
-		static string Text(Component c, string path) => c.transform.Find(path).GetComponent<TMP_Text>().text;
 		static void Walk(int x, int z) { Game.Tap(new Vector3(x, 1, z)); Game.Until(Game.Idle); }
 
 		// ジョブ 64: 待ちのメッセージはタップごとに一行ずつ
@@ -51,7 +49,7 @@ namespace RogueLive.Tests
 			Assert.False(touch.gameObject.activeSelf);
 
 			// 当たりはカメラを向く
-			var villager = Chara(20);
+			var villager = Game.Chara(20);
 			CommonObjects.particleManager.Play(villager.pos.ToWorldPosition(), ParticleManager.Type.Hit);
 			var hit = particles.Where(p => p.name.StartsWith("HitParticle")).ToArray();
 			Assert.Equal(8, hit.Length);
@@ -67,8 +65,8 @@ namespace RogueLive.Tests
 			var effect = CommonObjects.effectDisplay;
 			var popups = effect.transform.Find("Elements");
 			var cam = CommonObjects.cameraController.mainCamera;
-			effect.Damage(12, Chara(20));
-			effect.Damage(12, Chara(20));       // 同じ相手への同じ表示は 0.3 秒遅れる
+			effect.Damage(12, Game.Chara(20));
+			effect.Damage(12, Game.Chara(20));       // 同じ相手への同じ表示は 0.3 秒遅れる
 			effect.Recovery(5, Player);
 			var shown = popups.GetComponentsInChildren<TextMeshProUGUI>();
 			Assert.Equal(new[] { "12", "5" }, shown.Select(t => t.text));
@@ -91,7 +89,7 @@ namespace RogueLive.Tests
 			Game.EnterMap();
 			var hud = CommonObjects.statusWindow;
 			Assert.True(hud.gameObject.activeSelf);
-			Assert.Equal("Lv1", Text(hud, "Level"));
+			Assert.Equal("Lv1", Game.Text(hud, "Level"));
 			float max = Player.status.life.Max;
 			Player.Life = max * 0.4f;
 			Utility.GetExp(CommonObjects.levelTable[2].exp);
@@ -99,15 +97,15 @@ namespace RogueLive.Tests
 			Game.Advance();
 			Walk(2, 1);
 			Assert.Equal(step + 1, CommonObjects.Step);
-			Assert.Equal("Lv2", Text(hud, "Level"));
-			Assert.Equal("ライフ:" + Mathf.CeilToInt(Player.Life) + "/" + Mathf.CeilToInt(max), Text(hud, "Life"));
-			Assert.Equal("満腹度:" + Mathf.CeilToInt(CommonObjects.saveManager.saveData.player.Stomach) + "/" + ParamTable.StomachMax, Text(hud, "Stomach"));
+			Assert.Equal("Lv2", Game.Text(hud, "Level"));
+			Assert.Equal("ライフ:" + Mathf.CeilToInt(Player.Life) + "/" + Mathf.CeilToInt(max), Game.Text(hud, "Life"));
+			Assert.Equal("満腹度:" + Mathf.CeilToInt(CommonObjects.saveManager.saveData.player.Stomach) + "/" + ParamTable.StomachMax, Game.Text(hud, "Stomach"));
 
 			// プレート: プレイヤーと NPC に名前, ライフが減ると色が変わる
 			var plate = Player.gameObject.GetComponentInChildren<TextMeshPro>();
 			Assert.Equal("テスト", plate.text);
 			Assert.Equal(new Color(0.5f, 1, 0), plate.color);
-			var villager = Chara(20);
+			var villager = Game.Chara(20);
 			var villagerPlate = villager.gameObject.GetComponentInChildren<TextMeshPro>();
 			Assert.Equal("むらびと", villagerPlate.text);
 			Assert.Equal(Color.white, villagerPlate.color);
@@ -115,7 +113,7 @@ namespace RogueLive.Tests
 			villager.Life = villager.status.life.Max * 0.2f;
 			Game.Step();
 			Assert.Equal(new Color(1, 0.2f, 0.2f), villagerPlate.color);
-			Assert.Null(Chara(10).gameObject.GetComponentInChildren<TextMeshPro>());   // 敵にはない
+			Assert.Null(Game.Chara(10).gameObject.GetComponentInChildren<TextMeshPro>());   // 敵にはない
 		}
 	}
 }

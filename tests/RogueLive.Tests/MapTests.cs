@@ -10,9 +10,8 @@ namespace RogueLive.Tests
 	public class MapTests
 	{
 		static PlayerObject Player => GameManager.Player;
-		static CharacterObject Chara(int id) => GameManager.Map.characters.FirstOrDefault(c => c.ID == id);
-		static CharacterObject Goblin => Chara(10);
-		static CharacterObject Slime => Chara(11);
+		static CharacterObject Goblin => Game.Chara(10);
+		static CharacterObject Slime => Game.Chara(11);
 		// マス (地面の上面) をタップする。そこに立つものへのタップも同じ
 		static void TapTile(int x, int z) => Game.Tap(new Vector3(x, 1, z));
 		static void TapTile(MapObject obj) => Game.Tap(obj.pos.ToWorldPosition());
@@ -53,7 +52,7 @@ namespace RogueLive.Tests
 			Assert.Null(GameObject.Find("Player"));                                      // 目印は消える
 			Assert.Equal(MapNode.Type.Ground, map.GetMapNodeRange(new MapPosition(2, 3, 3)).type);   // 壁の2段目
 			Assert.Equal(MapNode.Type.NotPassItem, map.GetMapNodeRange(new MapPosition(1, 2, 1)).type);
-			Assert.IsType<NPCObject>(Chara(20));
+			Assert.IsType<NPCObject>(Game.Chara(20));
 			Assert.IsType<EnemyObject>(Goblin);
 			Assert.Contains(map.items, i => i is PassItemObject && i.ID == 101);
 			Assert.EndsWith("<align=\"center\">～はじまりのむら～</align>\nキャンプのある小さな村", Game.Log());
@@ -202,7 +201,7 @@ namespace RogueLive.Tests
 
 			// 村: 動けるようにしたむらびとは歩きまわる。ライフとスタミナは1歩ごとに回復
 			Game.EnterMap();
-			var npc = Chara(20);
+			var npc = Game.Chara(20);
 			npc.info.state.SetFlag(MapObjectState.Flag.NoMove, false);
 			var start = npc.pos;
 			Player.Life = 100f;

@@ -10,7 +10,6 @@ namespace RogueLive.Tests
 	// CommonObjects の小さな UI と音 (ジョブ 64-68, 70 のフェード)
 	public class UiPartTests
 	{
-		static string Text(Component c, string path) => c.transform.Find(path).GetComponent<TMP_Text>().text;
 
 		[Fact]
 		public void MessageLogShowsColoursAndEnlargesOnLongPress()
@@ -56,10 +55,10 @@ namespace RogueLive.Tests
 			var selecter = CommonObjects.numberSelecter;
 			selecter.OpenWindow("[name:101]をいくつ？", 2, 1, 5);
 			Assert.True(selecter.operating);
-			Assert.Equal("パンをいくつ？", Text(selecter, "Title"));
+			Assert.Equal("パンをいくつ？", Game.Text(selecter, "Title"));
 			Game.Press(selecter.transform.Find("Step+10"));
 			Assert.Equal(5, selecter.number);
-			Assert.Equal("<mspace=1.3em>  5/  5</mspace>", Text(selecter, "Number"));
+			Assert.Equal("<mspace=1.3em>  5/  5</mspace>", Game.Text(selecter, "Number"));
 			Assert.Equal(NumberSelecter.Type.ChangeNumber, selecter.UpdateWindow());
 			Assert.Equal(NumberSelecter.Type.None, selecter.UpdateWindow());
 			Game.Press(selecter.transform.Find("Step-10"));
@@ -80,7 +79,7 @@ namespace RogueLive.Tests
 			var selecter = CommonObjects.choicesSelecter;
 			selecter.OpenWindow("[map:1]へ？", ChoicesSelecter.yesNo);
 			var rows = selecter.transform.Find("Choices");
-			Assert.Equal("はじまりのむらへ？", Text(selecter, "Title"));
+			Assert.Equal("はじまりのむらへ？", Game.Text(selecter, "Title"));
 			Assert.Equal("いいえ", rows.GetChild(1).GetChild(0).GetComponent<TMP_Text>().text);
 			Assert.False(rows.GetChild(2).gameObject.activeSelf);
 			Assert.Equal(-1, selecter.UpdateWindow());
@@ -101,7 +100,7 @@ namespace RogueLive.Tests
 			Assert.Equal(14, pager.page);
 			Game.Press(pager.transform.Find("Right"));
 			Assert.Equal(0, pager.page);
-			Assert.Equal("<mspace=1.3em>  1/ 15</mspace>", Text(pager, "Number"));
+			Assert.Equal("<mspace=1.3em>  1/ 15</mspace>", Game.Text(pager, "Number"));
 			Game.Press(pager.transform.Find("Left"));
 			Assert.Equal(14, pager.page);
 			Game.Press(pager.transform.Find("FastLeft"));
