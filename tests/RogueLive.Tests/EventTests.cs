@@ -137,7 +137,8 @@ namespace RogueLive.Tests
 			File.Delete(file);
 			Game.Tap(Floor(7, 1));
 			Game.Until(() => Game.Idle() && CommonObjects.saveManager.saveData.mapID == 2);
-			Assert.Contains("<color=#ffff00>No.0にセーブをしました</color>", Game.Lines());
+			var lines = Game.Lines();
+			Assert.Equal("マップアウト", lines[lines.LastIndexOf("<color=#ffff00>No.0にセーブをしました</color>") - 1]);   // セーブの前にマップアウトのイベント
 			Assert.True(File.Exists(file));
 			Assert.Equal(new MapPosition(4, 2, 4), GameManager.Player.pos);
 			Assert.Equal("<align=\"center\">～ちかどう～</align>", Game.Lines()[^2]);

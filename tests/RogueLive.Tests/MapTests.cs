@@ -313,6 +313,8 @@ namespace RogueLive.Tests
 			Assert.Contains("50CB失った……", Game.Log());
 			Assert.Equal(4, player.Exp);                                    // レベルの幅 10 x 0.1
 			Assert.Contains("1の経験値を失った……", Game.Log());
+			var lines = Game.Lines();
+			Assert.Equal("マップアウト", lines[lines.LastIndexOf("<color=#ffff00>No.0にセーブをしました</color>") - 1]);   // セーブの前にマップアウトのイベント
 			Assert.Equal(1, Player.pos.GetDistance(new MapPosition(1, 2, 1)));   // キャンプのとなりで南向き
 			Assert.Equal(MapDirection.Type.South, Player.dir);
 		}

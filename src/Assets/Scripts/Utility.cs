@@ -157,7 +157,15 @@ namespace RogueLive {
 			var mapParam = CommonObjects.mapTable[campParam.mapID];
 			CommonObjects.mapBackupData.mapID = mapParam.id;
 			CommonObjects.mapBackupData.campID = campParam.id;
+			//死亡時のプレーヤーの待ちはマップアウトイベントの間だけ外す (外さないとイベントの終了待ちが終わらない)
+			var hold = GameManager.Player.motherFlow.Running();
+			if(hold) {
+				GameManager.Player.motherFlow.PopFront();
+			}
 			yield return GameManager.Event.ActivateEvent(Events.ActivateFlag.MapOut);
+			if(hold) {
+				GameManager.Player.motherFlow.PushFront(JobWait);
+			}
 			CommonObjects.saveManager.saveData.mapEntryID = 0;
 			CommonObjects.saveManager.saveData.campID = campParam.id;
 			CommonObjects.saveManager.saveData.startCamp = true;

@@ -466,8 +466,10 @@ namespace RogueLive
             CommonObjects.mapBackupData.mapID = mapID;
             CommonObjects.mapBackupData.mapEntryID = mapEntry;
 
-            // マップ退去イベント発動
+            // マップ退去イベント発動 (終了を待てるよう、その間は待ちを外す)
+            playerObj.motherFlow.PopFront();
             yield return GameManager.Event.ActivateEvent(Events.ActivateFlag.MapOut);
+            playerObj.motherFlow.PushFront(Utility.JobWait);
             
             CommonObjects.saveManager.saveData.mapEntryID = mapEntry;
             CommonObjects.saveManager.saveData.startCamp = false;

@@ -50,7 +50,10 @@ namespace RogueLive.Events
 			CommonObjects.mapBackupData.mapEntryID = mapEntry;
 			//セーブ
 			//セーブしてからマップイベントを実行すると意図外の挙動になる可能性があるためセーブ前に行う
+			//マップアウトイベントの終了を待てるよう、その間は待ちを外す
+			triggerObj.motherFlow.PopFront();
 			yield return GameManager.Event.ActivateEvent(ActivateFlag.MapOut);
+			triggerObj.motherFlow.PushFront(Utility.JobWait);
 			CommonObjects.saveManager.saveData.mapEntryID = mapEntry;
 			CommonObjects.saveManager.saveData.startCamp = false;
 			CommonObjects.saveManager.Serialize(mapID);

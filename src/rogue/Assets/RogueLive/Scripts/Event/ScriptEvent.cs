@@ -488,7 +488,11 @@ namespace RogueLive.Events
 			CommonObjects.mapBackupData.mapID = mapID;
 			CommonObjects.mapBackupData.mapEntryID = mapEntry;
 
+			//マップアウトイベントの終了を待てるよう、その間は待ちとスクリプトの更新を外す
+			flow.Clear();
 			yield return GameManager.Event.ActivateEvent(ActivateFlag.MapOut);
+			flow.PushBack(Utility.JobWait);
+			flow.PushBack(JobUpdateScript);
 
 			CommonObjects.saveManager.saveData.mapEntryID = mapEntry;
 			CommonObjects.saveManager.saveData.startCamp = false;
