@@ -15,7 +15,8 @@ namespace RogueLive.Tests
 
 		const int Bread = 101, Herb = 102, Bait = 103, Club = 104, Hat = 105, Cloth = 106, Ring = 107, Branch = 108,
 			Coin = 109, Seed = 110, Whistle = 111, Key = 112,
-			Loupe = 121, Glasses = 122, Bell = 123, Shovel = 124, Wand = 125, Recipe = 126, Scroll = 127, Gong = 128, Broom = 129;
+			Loupe = 121, Glasses = 122, Bell = 123, Shovel = 124, Wand = 125, Recipe = 126, Scroll = 127, Gong = 128, Broom = 129,
+			PickBook = 131, LockPick = 134;
 		static MapObjectState S(int id) => new MapObjectState { id = id };
 		static void Put(params (int id, int num)[] items) { foreach (var (id, num) in items) ItemBag.AutoPush(S(id), num, null); }
 		static void Click(Component root, string path) => Game.Press(root.transform.Find(path));
@@ -465,6 +466,63 @@ namespace RogueLive.Tests
 			Assert.Contains("スライムは目を覚ました", Game.Log());
 			Assert.False(slime.buffs.CheckEffect(x => x.type == Effects.Type.Sleep));
 			Assert.Equal(0, CommonObjects.itemBag.Count);              // 道具はどれも使うとなくなる
+		}
+
+		// かばんのアイテムの窓で一つ目のアイテムを使い, 入力待ちまで進める
+		static void UseFirstItem()
+		{
+			Bag();
+			Game.Press(Tab("Item"));
+			var w = Window<ItemWindow>();
+			Select(w, 0);
+			Click(w, "Use");
+			Game.Until(() => !Menu.operating);
+			Game.Advance();
+		}
+
+		// 本でかぎあけを覚え, キャンプでセットして カギ(Lv2)の扉をこじ開ける
+		[Fact]
+		public void BookTeachesLockPickingThatOpensTheLockedDoor()
+		{
+			Game.EnterMap(1, 4, "Events/Basic");                          // キャンプ (5,6) の南どなり
+			Put((PickBook, 1));
+			UseFirstItem();
+			Assert.Contains("スキル:かぎあけ+1を習得した", Game.Log());
+			Assert.Contains("レシピ:かぎあけのはりを手に入れた", Game.Log());   // かぎあけ Lv1 で覚えるレシピ
+			Assert.Equal(0, CommonObjects.itemBag.Count);
+
+			// キャンプのスキルセットでセットしてから出発
+			Game.Tap(new Vector3(5, 1.25f, 6));
+			Game.Until(() => Menu.operating);
+			Click(Menu, "CampSelecter/SkillSet");
+			var set = Window<SkillSetWindow>();
+			Select(set, 0);
+			Click(set, "Set");
+			Assert.True(CommonObjects.skillBag.GetState(4).set);
+			Click(Menu, "CampSelecter/Box");                              // ほかのテストのためにキャンプのタブを箱に戻す
+			Game.PressTrigger(CommonObjects.bagWindow);
+			Game.Until(Game.Idle);
+
+			Game.Tap(new Vector3(6, 1.25f, 4));
+			Game.Until(Game.Idle);
+			Assert.EndsWith("扉をピッキングでこじ開けた", Game.Log());
+		}
+
+		// カギ(Lv1)の宝箱は かぎあけのはりを使うと開く
+		[Fact]
+		public void LockPickOpensTheLockedTreasureBox()
+		{
+			Game.EnterMap(1, 3, "Events/Basic");                          // 北どなりにカギの宝箱
+			Put((LockPick, 1));
+			Game.Tap(new Vector3(2, 1.25f, 7));
+			Game.Until(Game.Idle);
+			Assert.EndsWith("宝箱にはカギ(Lv1)がかかっている", Game.Log());
+
+			UseFirstItem();
+			Assert.Contains("かぎあけのはりで宝箱のカギを開けた", Game.Log());
+			Assert.EndsWith("パンを1個かばんに入れた</color>", Game.Log());
+			Assert.Equal(1, CommonObjects.itemBag.CountNum(S(Bread), null));
+			Assert.Equal(0, CommonObjects.itemBag.CountNum(S(LockPick), null));
 		}
 
 		[Fact]
