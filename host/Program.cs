@@ -5,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using UnityEngine;
-using UnityEngine.UI;
 
 static class Program
 {
@@ -55,10 +54,9 @@ static class Program
 					Host.PressKey(Enum.Parse<KeyCode>(a[1])); Frames(1);
 					break;
 				case "press":
-					// UI のボタンを押す (EventSystem の代わり)
+					// UI をクリックする (EventSystem の代わり: 押せないボタンは受けず, EventTrigger は動く)
 					var go = GameObject.Find(a[1]);
-					var button = go != null ? go.GetComponent<Button>() : null;
-					if (button != null) button.onClick.Invoke(); else Console.WriteLine("no button " + a[1]);
+					if (go == null || !Host.Click(go)) Console.WriteLine("no button " + a[1]);
 					Frames(1);
 					break;
 				case "wait":

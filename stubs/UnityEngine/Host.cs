@@ -1,5 +1,6 @@
 // Not a Unity type: the small API through which the start program and the tests play Unity's part
-// (where assets and scenes are read, screen size, save folder, frame step, input of the next frame, a fresh start).
+// (where assets and scenes are read, screen size, save folder, frame step, input of the next frame, a pointer click on
+// a UI object, a fresh start).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -37,6 +38,22 @@ namespace UnityEngine
         public static void AddTouch(int fingerId, Vector2 position, TouchPhase phase) =>
             Input.touches.Add(new Touch { fingerId = fingerId, position = position, phase = phase });
         public static void PressKey(KeyCode key) => Input.keysDown.Add(key);
+
+        /// <summary>A pointer click on target, as Unity's EventSystem sends it: OnPointerClick of each active and enabled
+        /// IPointerClickHandler on the object (a Button ignores it when not interactable, an EventTrigger runs its
+        /// PointerClick entries). False when no such handler took the click (none there, or inactive).</summary>
+        public static bool Click(GameObject target)
+        {
+            var data = new EventSystems.PointerEventData();
+            bool sent = false;
+            foreach (var h in target.GetComponents<EventSystems.IPointerClickHandler>())
+            {
+                if (h is Behaviour b && !b.isActiveAndEnabled) continue;
+                h.OnPointerClick(data);
+                sent = true;
+            }
+            return sent;
+        }
 
         /// <summary>An empty world: every object (now == null), pending destroy, coroutine, scene load, loaded asset
         /// and the engine's own statics are dropped, without calling any message.</summary>

@@ -44,7 +44,7 @@ namespace RogueLive.Tests
 			Game.Step();
 		}
 
-		// 行を選ぶ (選ばれている行は押せない: 二度目のタップにしない)
+		// 行を選ぶ (選ばれている行を押すと二度目のタップになるので, 選ばれていなければ押す)
 		internal static void Select(string list, int row)
 		{
 			var button = Menu(list).GetChild(row).GetComponent<UnityEngine.UI.Button>();
@@ -101,8 +101,10 @@ namespace RogueLive.Tests
 			Select(list, 2);
 			Game.Press(Menu("SkillSetWindow/Set"));       // つよいいちげき コスト1
 			Assert.Equal("<mspace=1.3em>  3/  3</mspace>", Text("SkillSetWindow/Cost"));
-			Select(list, 1);
-			Game.Press(Menu(list + "/Row1"));             // いやし: 二度目のタップでセット、コストが足りない
+			Game.Press(Menu(list + "/Row1"));             // いやし: 一度目のタップは選ぶだけ
+			Assert.False(Menu(list + "/Row1").GetComponent<UnityEngine.UI.Button>().interactable);
+			Assert.DoesNotContain("スキルコストが足りない", Game.Log());
+			Game.Press(Menu(list + "/Row1"));             // 二度目のタップでセット、コストが足りない
 			Assert.EndsWith("スキルコストが足りない</color>", Game.Log());
 			Assert.Equal(new[] { true, false, true }, new[] { 3, 2, 1 }.Select(id => CommonObjects.skillBag.GetState(id).set));
 			Assert.Equal(("ON", "", "ON"), (Cell(list, 0, "Set"), Cell(list, 1, "Set"), Cell(list, 2, "Set")));
@@ -231,6 +233,11 @@ namespace RogueLive.Tests
 			OpenShop();
 			Game.Press(Menu("ShopSelecter/BagSell"));
 			Assert.Equal(("かばん売却", "パン", "----"), (Text("ShopSellWindow/Head"), Cell("ShopSellWindow/List", 0, "Name"), Cell("ShopSellWindow/List", 1, "Name")));
+			// 選んでいるタブのボタンは押せない: 開き直さないので詳細は送ったまま
+			var detail = Menu("ShopSellWindow/Detail").GetComponent<UnityEngine.UI.ScrollRect>();
+			detail.verticalNormalizedPosition = 0;
+			Game.Press(Menu("ShopSelecter/BagSell"));
+			Assert.Equal(0, detail.verticalNormalizedPosition);
 			Select("ShopSellWindow/List", 0);
 			Game.Press(Menu("ShopSellWindow/Sell"));
 			Number("Step+1");

@@ -9,14 +9,17 @@ namespace RogueLive.Tests
 	// デバッグ (ジョブ 63)
 	public class DebugTests
 	{
-		// ジョブ 63: タブのボタンは隠れているので MenuWindow のタブの呼び出しで開く
+		// ジョブ 63: タブのボタンは隠れているので, デバッグ版のように出して押し, また隠す
 		[Fact]
 		public void DebugWindowTogglesSetsValuesAddsAnItemAndWarps()
 		{
 			Game.EnterMap();
 			Game.PressTrigger(CommonObjects.bagWindow);
 			Game.Until(() => CommonObjects.menuWindow.operating);
-			CommonObjects.menuWindow.OnClickMenuSelecter((int)MenuWindow.Type.Debug);
+			var tab = CommonObjects.menuWindow.transform.Find("MenuSelecter/Debug").gameObject;
+			tab.SetActive(true);
+			Game.Press(tab.transform);
+			tab.SetActive(false);
 			var window = CommonObjects.menuWindow.GetComponentInChildren<DebugWindow>();
 			TMP_InputField Input(string name) => window.transform.Find(name).GetComponent<TMP_InputField>();
 			void Click(string name) => Game.Press(window.transform.Find(name));

@@ -103,10 +103,10 @@ namespace RogueLive.Tests
 		public static void Tap(Vector3 world) =>
 			TapScreen(CommonObjects.cameraController.mainCamera.WorldToScreenPoint(world));
 
-		// ボタンを押す
+		// UI をクリックする (EventSystem と同じく: 押せないボタンは受けず, EventTrigger は動く)
 		public static void Press(Component c)
 		{
-			c.GetComponent<Button>().onClick.Invoke();
+			Assert.True(Host.Click(c.gameObject), "no button " + c.name);
 			Step();
 		}
 		public static void Press(string path) => Press(GameObject.Find(path).transform);

@@ -21,6 +21,8 @@ namespace RogueLive.Tests
 			Game.PressTrigger(CommonObjects.bagWindow);
 			Game.Until(() => CommonObjects.menuWindow.operating);
 			Game.Press(CommonObjects.menuWindow.transform.Find("MenuSelecter/Journal"));
+			// 日記は前に開いたページを覚えているので、戻るで項目の一覧まで戻る
+			for (int i = 0; i < 2 && Journal("Back").gameObject.activeSelf; i++) Game.Press(Journal("Back"));
 			Game.Press(Journal("Contents/Main" + contents));
 		}
 
@@ -28,7 +30,11 @@ namespace RogueLive.Tests
 		public void Dispose()
 		{
 			if (!GameManager.Initialized) Game.EnterMap();
-			if (!CommonObjects.menuWindow.operating) Game.PressTrigger(CommonObjects.bagWindow);
+			if (!CommonObjects.menuWindow.operating)
+			{
+				Game.PressTrigger(CommonObjects.bagWindow);
+				Game.Until(() => CommonObjects.menuWindow.operating);
+			}
 			Game.Press(CommonObjects.menuWindow.transform.Find("MenuSelecter/Item"));
 			Game.PressTrigger(CommonObjects.bagWindow);
 			Game.Until(Game.Idle);
