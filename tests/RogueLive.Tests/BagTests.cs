@@ -589,7 +589,7 @@ namespace RogueLive.Tests
 			UseByShortcut(Club);
 			Assert.EndsWith("こんぼうは使えない", Game.Log());
 			Assert.Equal(step, CommonObjects.Step);
-			Assert.Equal(1, CommonObjects.itemBag.Count);
+			Assert.Equal(2, CommonObjects.itemBag.Count);              // 満腹で食べなかったパンは残る
 		}
 
 		[Fact]

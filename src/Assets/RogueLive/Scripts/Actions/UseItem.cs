@@ -86,6 +86,7 @@ namespace RogueLive.Actions
 
 		private bool ItemEffect()
 		{
+			bool full = false;
 			for ( ; effectNum < ItemTable.effectMax; effectNum++ )
 			{
 				Param param = CommonObjects.itemTable[ itemNode.state.id ].GetEffect( effectNum );
@@ -97,6 +98,7 @@ namespace RogueLive.Actions
 						if ( CommonObjects.saveManager.saveData.player.Stomach >= ParamTable.StomachMax )
 						{
 							CommonObjects.messageWindow.PushPlayer( "お腹がいっぱいだ" );
+							full = true;
 							break;
 						}
 					}
@@ -134,7 +136,7 @@ namespace RogueLive.Actions
 
 			if ( !itemParam[ ItemTable.Flag.Infinity ] )
 			{
-				if ( wasEffect || !itemParam[ ItemTable.Flag.Reuse ] )
+				if ( wasEffect || ( !full && !itemParam[ ItemTable.Flag.Reuse ] ) )
 				{
 					ItemBag.AutoPop( itemNode.state, 1, itemParam );
 				}
