@@ -264,7 +264,13 @@ namespace RogueLive
 				return 0;
 			}
 
-			return param.stack - stackNum;
+			int stack = param.stack;
+			if ( type == Type.ItemBox )
+			{
+				stack = ParamTable.ItemBoxStackMax;
+			}
+
+			return stack - stackNum;
 		}
 
 		public Node GetNode( MapObjectState state )
