@@ -52,6 +52,13 @@ namespace RogueLive.Tests
 			Assert.Contains("レベルアップ経験値:10", text);
 			Assert.Contains("ライフ:300/300", text);
 			Assert.True(Journal("Back").gameObject.activeSelf);
+			// 最高レベルの一つ前なら次のレベルの経験値, 最高レベルなら 0
+			foreach (var (level, exp) in new[] { (4, 100), (5, 0) })
+			{
+				Game.PressTrigger(CommonObjects.bagWindow);
+				Open(0, () => CommonObjects.saveManager.saveData.player.Level = level);
+				Assert.Contains("レベルアップ経験値:" + exp, Text("Contents/Text"));
+			}
 		}
 
 		[Fact]

@@ -1,3 +1,5 @@
+using System.Globalization;
+using System.IO;
 using Xunit;
 
 namespace RogueLive.Tests
@@ -61,6 +63,19 @@ namespace RogueLive.Tests
 			Assert.Equal("CB", CommonObjects.wordTable[1].text);
 			Assert.Equal(("seed", 110), (CommonObjects.chargesTable[0].groupID, CommonObjects.chargesTable[0].itemID));
 			Assert.Equal(("むずかしい", 1.5f), (CommonObjects.challengeTable[1].name, CommonObjects.challengeTable[1][Status.BasicParameters.LifeBase]));
+
+			// 小数点がコンマの地域の端末でも同じ値に読める
+			var culture = CultureInfo.CurrentCulture;
+			CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+			try
+			{
+				ParamTable.ReadTable(File.ReadAllBytes(Path.Combine(System.AppContext.BaseDirectory, "assets/AssetBundles/common/ParamTable.bytes")));
+				Assert.Equal(0.5f, ParamTable.ThrownDamageCoef);
+			}
+			finally
+			{
+				CultureInfo.CurrentCulture = culture;
+			}
 		}
 	}
 }

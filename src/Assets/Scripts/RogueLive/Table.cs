@@ -2,6 +2,7 @@ using Carving;
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Reflection;
 using UnityEngine;
 
@@ -352,7 +353,7 @@ namespace RogueLive {
         }
 
         public int LevelUpExp(int nowLevel) {
-            if (nowLevel >= nodes.Count - 2) {
+            if (nowLevel >= nodes.Count - 1) {
                 return 0;
             }
             return this[nowLevel + 1].exp;
@@ -767,10 +768,10 @@ namespace RogueLive {
             PropertyInfo[] pis = typeof(ParamTable).GetProperties();
             foreach (var pi in pis) {
                 if (pi.PropertyType == typeof(int)) {
-                    pi.SetValue(null, Int32.Parse(nodes[pi.Name]), null);
+                    pi.SetValue(null, Int32.Parse(nodes[pi.Name], CultureInfo.InvariantCulture), null);
                 }
                 else if (pi.PropertyType == typeof(float)) {
-                    pi.SetValue(null, Single.Parse(nodes[pi.Name]), null);
+                    pi.SetValue(null, Single.Parse(nodes[pi.Name], CultureInfo.InvariantCulture), null);
                 }
                 else if (pi.PropertyType == typeof(string)) {
                     pi.SetValue(null, nodes[pi.Name], null);
