@@ -38,18 +38,21 @@ namespace RogueLive {
 				if(xdist == ydist) {
 				if(x.IsCharacter && y.IsCharacter) {
 					if(obj.IsPlayer || obj.info.state[MapObjectState.Flag.Fellow]){
-					if(x.info.state[MapObjectState.Flag.Enemy]){
-						return -1;
+					if(x.info.state[MapObjectState.Flag.Enemy] != y.info.state[MapObjectState.Flag.Enemy]){
+						return x.info.state[MapObjectState.Flag.Enemy] ? -1 : 1;
 					}
 					}
 					else if(obj.info.state[MapObjectState.Flag.Enemy]){
-					if(x.IsPlayer || x.info.state[MapObjectState.Flag.Fellow]){
-						return -1;
+					if((x.IsPlayer || x.info.state[MapObjectState.Flag.Fellow]) != (y.IsPlayer || y.info.state[MapObjectState.Flag.Fellow])){
+						return (x.IsPlayer || x.info.state[MapObjectState.Flag.Fellow]) ? -1 : 1;
 					}
 					}
 				}
 				else if(x.IsCharacter) {
 					return -1;
+				}
+				else if(y.IsCharacter) {
+					return 1;
 				}
 				return 0;
 				}
