@@ -176,7 +176,7 @@ namespace RogueLive
             {
                 return false;
             }
-            oD = MapDirection.Turn(dir: oD, step: 4);
+            oD = MapDirection.Turn(dir: oD, step: 3);
             for (int i = 0, n = MapDirection.dirs.Length; i < n; ++i)
             {
                 oD = MapDirection.Turn(dir: oD, step: 1);
