@@ -223,8 +223,8 @@ namespace RogueLive {
 		//北から南にする.
 		MapNodeBox GetNorthToSouth(){
 			if (XLength == ZLength) { return this; }
-			var min = new MapPosition(MinusX, MinusY, PlusZ - 1);
-			var max = new MapPosition(PlusX, PlusY, MinusZ + 1);
+			var min = new MapPosition(PlusX - 1, MinusY, PlusZ - 1);
+			var max = new MapPosition(MinusX + 1, PlusY, MinusZ + 1);
 			return new MapNodeBox(min, max);
 		}
 
