@@ -4,7 +4,7 @@ using Xunit;
 
 namespace RogueLive.Tests
 {
-	// かばん・スキル・効果の決まり (ジョブ 37-48 の土台)
+	// かばん・スキル・効果の決まり
 	public class BagRuleTests
 	{
 		const int Bread = 101, Herb = 102, Club = 104, Hat = 105, Branch = 108;

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace RogueLive.Tests
 {
-	// かばんのメニューとそこから始まる行動 (ジョブ 37-48)
+	// かばんのメニューとそこから始まる行動
 	public class BagTests
 	{
 		static PlayerObject Player => GameManager.Player;

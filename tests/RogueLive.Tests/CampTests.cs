@@ -5,7 +5,7 @@ using Xunit;
 
 namespace RogueLive.Tests
 {
-	// キャンプのタブ、課金アイテム、お店 (ジョブ 56-62)
+	// キャンプのタブ、課金アイテム、お店
 	public class CampTests : System.IDisposable
 	{
 		static Transform Menu(string path) => CommonObjects.menuWindow.transform.Find(path);

@@ -6,10 +6,10 @@ using Xunit;
 
 namespace RogueLive.Tests
 {
-	// デバッグ (ジョブ 63)
+	// デバッグ
 	public class DebugTests
 	{
-		// ジョブ 63: タブのボタンは隠れているので, デバッグ版のように出して押し, また隠す
+		// タブのボタンは隠れているので, デバッグ版のように出して押し, また隠す
 		[Fact]
 		public void DebugWindowTogglesSetsValuesAddsAnItemAndWarps()
 		{

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace RogueLive.Tests
 {
-	// マップのイベント (ジョブ 23-36): シーンの EventInfo/EventParam から EventManager, イベントのクラス, Lua まで
+	// マップのイベント: シーンの EventInfo/EventParam から EventManager, イベントのクラス, Lua まで
 	public class EventTests
 	{
 		const string Basic = "Events/Basic", Monsters = "Events/Monsters", Script = "Events/Script";
@@ -29,7 +29,7 @@ namespace RogueLive.Tests
 			Game.Until(Game.Idle);
 		}
 
-		// ジョブ 23: シーンのイベントがマップイン, フェードイン, 侵入, 旋回, 退出で起動する
+		// シーンのイベントがマップイン, フェードイン, 侵入, 旋回, 退出で起動する
 		[Fact]
 		public void EventsFireByTheirActivateFlags()
 		{
@@ -45,7 +45,6 @@ namespace RogueLive.Tests
 			Assert.Equal("でた", Last);
 		}
 
-		// ジョブ 24
 		[Fact]
 		public void SignShowsItsLinesOneTapAtATime()
 		{
@@ -59,7 +58,6 @@ namespace RogueLive.Tests
 			Assert.Equal(new MapPosition(2, 2, 2), GameManager.Player.pos);
 		}
 
-		// ジョブ 25
 		[Fact]
 		public void DoorsOpenPlainWithTheKeyOrByPicking()
 		{
@@ -90,7 +88,6 @@ namespace RogueLive.Tests
 			Assert.True(Obj("LockDoor").info.state[MapObjectState.Flag.DoorOpen]);
 		}
 
-		// ジョブ 26
 		[Fact]
 		public void TreasureBoxGivesItsItemsThenIsEmpty()
 		{
@@ -108,7 +105,6 @@ namespace RogueLive.Tests
 			Assert.Equal("宝箱は空だ", Last);
 		}
 
-		// ジョブ 27
 		[Fact]
 		public void CampOpensTheCampMenuUntilDeparture()
 		{
@@ -128,7 +124,6 @@ namespace RogueLive.Tests
 			Assert.False(CommonObjects.menuWindow.operating);
 		}
 
-		// ジョブ 28
 		[Fact]
 		public void LeavingTheMapSavesAndEntersTheNextMapAtItsEntry()
 		{
@@ -144,7 +139,6 @@ namespace RogueLive.Tests
 			Assert.Equal("<align=\"center\">～ちかどう～</align>", Game.Lines()[^2]);
 		}
 
-		// ジョブ 29
 		[Fact]
 		public void LureThrownAtTheFishingSpotLandsAFish()
 		{
@@ -158,7 +152,6 @@ namespace RogueLive.Tests
 			Assert.Contains(GameManager.Map.items, x => x.ID == 113 && x.pos.Equals(new MapPosition(4, 2, 1)));
 		}
 
-		// ジョブ 30
 		[Fact]
 		public void LightSwitchTurnsTheLampOnAndOff()
 		{
@@ -181,7 +174,7 @@ namespace RogueLive.Tests
 			Game.Until(() => CommonObjects.Records.MoveMap > moved && Game.Idle());
 		}
 
-		// ジョブ 31: 死亡で記録し, 続くメッセージへつなぐ
+		// 死亡で記録し, 続くメッセージへつなぐ
 		[Fact]
 		public void KilledMonsterStaysAwayUntilItsRespawnStepsPass()
 		{
@@ -207,7 +200,6 @@ namespace RogueLive.Tests
 			Assert.Contains(GameManager.Map.characters, x => x.ID == 11 && !x.Destroyed);
 		}
 
-		// ジョブ 32
 		[Fact]
 		public void TriggerTilesDestroyDropAndWake()
 		{
@@ -234,7 +226,6 @@ namespace RogueLive.Tests
 
 		static void Choose(int i) => Game.Press(CommonObjects.choicesSelecter.transform.Find("Choices/Choice" + i));
 
-		// ジョブ 33
 		[Fact]
 		public void ScriptSpawnsAVisitorLooksAtItWaitsAndTalksWithChoices()
 		{
@@ -262,7 +253,6 @@ namespace RogueLive.Tests
 			Assert.Null(CommonObjects.saveManager.saveData.GetEventDataNoAdd(100));
 		}
 
-		// ジョブ 34
 		[Fact]
 		public void QuestStartsProgressesAndCompletesWithItsRewards()
 		{
@@ -310,7 +300,6 @@ namespace RogueLive.Tests
 			Assert.Equal("<color=#ddddff>むらびと「金貨をありがとう。」</color>", Last);
 		}
 
-		// ジョブ 35
 		[Fact]
 		public void MaxedFavouriteThrownOnTheAltarIsExchanged()
 		{
@@ -326,7 +315,6 @@ namespace RogueLive.Tests
 			Assert.Equal(10f, CommonObjects.saveManager.saveData.GetEventDataNoAdd(200)[0]);
 		}
 
-		// ジョブ 36
 		[Fact]
 		public void ShopOpensFromTheScriptAndClosesWithTheBagButton()
 		{

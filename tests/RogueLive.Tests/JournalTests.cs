@@ -6,7 +6,7 @@ using Xunit;
 
 namespace RogueLive.Tests
 {
-	// かばんのメニューのジャーナル (ジョブ 49-55)
+	// かばんのメニューのジャーナル
 	public class JournalTests : System.IDisposable
 	{
 		static Transform Journal(string path) => CommonObjects.menuWindow.transform.Find("JournalWindow/" + path);

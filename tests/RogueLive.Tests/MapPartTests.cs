@@ -6,13 +6,13 @@ using Xunit;
 
 namespace RogueLive.Tests
 {
-	// マップの上で見る UI と演出 (ジョブ 64, 69-71)
+	// マップの上で見る UI と演出
 	public class MapPartTests
 	{
 		static PlayerObject Player => GameManager.Player;
 		static void Walk(int x, int z) { Game.Tap(new Vector3(x, 1, z)); Game.Until(Game.Idle); }
 
-		// ジョブ 64: 待ちのメッセージはタップごとに一行ずつ
+		// 待ちのメッセージはタップごとに一行ずつ
 		[Fact]
 		public void QueuedMessagesAdvanceOneLinePerTap()
 		{
@@ -36,7 +36,7 @@ namespace RogueLive.Tests
 			Assert.False(icon.activeSelf);
 		}
 
-		// ジョブ 69: タップした行き先に一度きりのパーティクル (再生してすぐ止まる)
+		// タップした行き先に一度きりのパーティクル (再生してすぐ止まる)
 		[Fact]
 		public void ParticlesPlayAtTheTappedTileAndAtAnObject()
 		{
@@ -57,7 +57,7 @@ namespace RogueLive.Tests
 				&& p.transform.forward == CommonObjects.cameraController.mainCamera.transform.forward);
 		}
 
-		// ジョブ 70: ダメージ (赤) と回復 (青) の数字がキャラの上に出て, 動いて消える
+		// ダメージ (赤) と回復 (青) の数字がキャラの上に出て, 動いて消える
 		[Fact]
 		public void DamageAndRecoveryPopupsRiseAndVanish()
 		{
@@ -82,7 +82,7 @@ namespace RogueLive.Tests
 			Assert.Empty(popups.GetComponentsInChildren<TextMeshProUGUI>());
 		}
 
-		// ジョブ 71: 歩いたあとと状態が変わったあとの HUD, 名前のプレート
+		// 歩いたあとと状態が変わったあとの HUD, 名前のプレート
 		[Fact]
 		public void StatusWindowAndNamePlatesFollowThePlayer()
 		{

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace RogueLive.Tests
 {
-	// マップに入ってからの基本のゲームループ (ジョブ 11-22)。シーンは Scenes/Map0001.json (村・一本道・野原)
+	// マップに入ってからの基本のゲームループ。シーンは Scenes/Map0001.json (村・一本道・野原)
 	public class MapTests
 	{
 		static PlayerObject Player => GameManager.Player;

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace RogueLive.Tests
 {
-	// セーブとロード (ジョブ 72-75)
+	// セーブとロード
 	public class SaveTests
 	{
 		static SaveManager Save => CommonObjects.saveManager;
@@ -38,7 +38,6 @@ namespace RogueLive.Tests
 			Game.Until(Game.Idle);
 		}
 
-		// ジョブ 72
 		[Fact]
 		public void AutosaveWritesEncryptedSlotAndCommonFiles()
 		{
@@ -56,7 +55,7 @@ namespace RogueLive.Tests
 			Assert.Contains("\"currentSlot\":0", common);
 		}
 
-		// ジョブ 73: 読み込むと同じ状態に戻る
+		// 読み込むと同じ状態に戻る
 		[Fact]
 		public void LoadingASlotGivesTheSameStateBack()
 		{
@@ -74,7 +73,7 @@ namespace RogueLive.Tests
 			Assert.Equal(1, CommonObjects.rareBag.CountNum(new MapObjectState { id = 112 }, null));
 		}
 
-		// ジョブ 73 の確かめ: セーブのあとで書き換えたファイルは CheckProof で拒まれる
+		// セーブのあとで書き換えたファイルは CheckProof で拒まれる
 		[Fact]
 		public void AlteredSaveIsRefusedByCheckProof()
 		{
@@ -100,7 +99,7 @@ namespace RogueLive.Tests
 			Save.Delete(41);
 		}
 
-		// ジョブ 74: 古いデータの版でカギが 3 つ重なっていたセーブを LoadScript が 1 つに直す
+		// 古いデータの版でカギが 3 つ重なっていたセーブを LoadScript が 1 つに直す
 		[Fact]
 		public void LoadScriptMendsTheSaveOnLoad()
 		{
@@ -112,7 +111,7 @@ namespace RogueLive.Tests
 			Assert.Equal(3, CommonObjects.itemBag.CountNum(new MapObjectState { id = 101 }, null));
 		}
 
-		// ジョブ 75: スロットの一覧と設定は起動しなおしても残り, 設定は読み込みで反映される
+		// スロットの一覧と設定は起動しなおしても残り, 設定は読み込みで反映される
 		[Fact]
 		public void CommonDataIsKeptAcrossARestart()
 		{

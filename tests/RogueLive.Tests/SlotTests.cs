@@ -7,7 +7,7 @@ using Xunit;
 
 namespace RogueLive.Tests
 {
-	// セーブスロット: つづきから、選んだスロットのロード、削除と片付け (ジョブ 7-9)。
+	// セーブスロット: つづきから、選んだスロットのロード、削除と片付け。
 	// マップは Scenes/Slots/Map0001.json。スロット 1 にはどのテストもセーブしない
 	public class SlotTests
 	{
@@ -29,7 +29,7 @@ namespace RogueLive.Tests
 			TitleTests.Title("Slots");
 		}
 
-		// ジョブ 7: Continue で今のスロットのセーブを読み、そのマップのキャンプに入る
+		// Continue で今のスロットのセーブを読み、そのマップのキャンプに入る
 		[Fact]
 		public void ContinueLoadsTheCurrentSlotAndEntersItsMap()
 		{
@@ -44,7 +44,7 @@ namespace RogueLive.Tests
 			Assert.NotNull(GameManager.Player);
 		}
 
-		// ジョブ 7 の確かめ: 今のスロットのファイルがなければ「読み込みに失敗しました」、壊れていれば「不正なデータです」、タイトルに残る
+		// 今のスロットのファイルがなければ「読み込みに失敗しました」、壊れていれば「不正なデータです」、タイトルに残る
 		[Fact]
 		public void ContinueRefusesAMissingOrTamperedFile()
 		{
@@ -63,7 +63,7 @@ namespace RogueLive.Tests
 			Assert.NotNull(GameObject.Find("TitleManager"));
 		}
 
-		// ジョブ 8: LoadGame で選んだスロットを読む (空のスロットでは決定できない)
+		// LoadGame で選んだスロットを読む (空のスロットでは決定できない)
 		[Fact]
 		public void LoadGameLoadsTheChosenSlot()
 		{
@@ -86,7 +86,7 @@ namespace RogueLive.Tests
 			Assert.True(Save.saveData.player.male);
 		}
 
-		// ジョブ 9: SaveWindow でスロットを片付け (置いた物のうち Rare でない物を消してセーブし直す)、削除する (いいえなら消さない)
+		// SaveWindow でスロットを片付け (置いた物のうち Rare でない物を消してセーブし直す)、削除する (いいえなら消さない)
 		[Fact]
 		public void SaveWindowCleansUpAndDeletesASlot()
 		{

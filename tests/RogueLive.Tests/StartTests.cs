@@ -6,10 +6,10 @@ using Xunit;
 
 namespace RogueLive.Tests
 {
-	// 起動 (ジョブ 1-3)
+	// 起動
 	public class StartTests
 	{
-		// ジョブ 1: SceneInit が共通オブジェクトを作り、init 前の二つ目の SceneInit が作った複製は消える
+		// SceneInit が共通オブジェクトを作り、init 前の二つ目の SceneInit が作った複製は消える
 		[Fact]
 		public void SceneInitKeepsASingleCommonObjects()
 		{
@@ -21,7 +21,7 @@ namespace RogueLive.Tests
 			Assert.Same(window, CommonObjects.messageWindow);
 		}
 
-		// ジョブ 2: Initialize はすべての段を通ってストアの確認で止まる
+		// Initialize はすべての段を通ってストアの確認で止まる
 		[Fact]
 		public void StartStopsAtStoreCheck()
 		{
@@ -35,7 +35,7 @@ namespace RogueLive.Tests
 			Assert.NotNull(CommonObjects.adMob);
 		}
 
-		// ジョブ 2: データの Version がビルドと違えばそこで止まる
+		// データの Version がビルドと違えばそこで止まる
 		[Fact]
 		public void DifferentDataVersionStopsStart()
 		{
@@ -62,7 +62,7 @@ namespace RogueLive.Tests
 			}
 		}
 
-		// ジョブ 3: init が立つまで待ち、立てばタイトルを読む (起動シーンは消える)
+		// init が立つまで待ち、立てばタイトルを読む (起動シーンは消える)
 		[Fact]
 		public void TitleLoadsOnceInitIsSet()
 		{

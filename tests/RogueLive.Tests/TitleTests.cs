@@ -8,7 +8,7 @@ using Xunit;
 
 namespace RogueLive.Tests
 {
-	// タイトル (ジョブ 4-6, 10)
+	// タイトル
 	public class TitleTests
 	{
 		static Image Fade => CommonObjects.effectDisplay.transform.Find("Fade").GetComponent<Image>();
@@ -33,7 +33,7 @@ namespace RogueLive.Tests
 
 		internal static T Find<T>(string path) => GameObject.Find("TitleCanvas/" + path).GetComponent<T>();
 
-		// ジョブ 4: HUD を隠し、環境音を鳴らし、カメラを置いてフェードイン
+		// HUD を隠し、環境音を鳴らし、カメラを置いてフェードイン
 		[Fact]
 		public void TitleHidesHudAndFadesIn()
 		{
@@ -51,7 +51,7 @@ namespace RogueLive.Tests
 			Assert.Equal(40f, cam.eulerAngles.x, 3);
 		}
 
-		// ジョブ 5: AdvanceTime / ReturnTime で時刻がずれ、空と光の色がその時刻のものになる
+		// AdvanceTime / ReturnTime で時刻がずれ、空と光の色がその時刻のものになる
 		[Fact]
 		public void TimeButtonsShiftTheHourOfSkyAndLight()
 		{
@@ -89,7 +89,7 @@ namespace RogueLive.Tests
 			Game.Until(Game.Idle);
 		}
 
-		// ジョブ 6 (issue 10 の完了): 起動からタイトル、新しいゲーム、スロット、名前を経て Map0001 にプレイヤーが立つ
+		// 起動からタイトル、新しいゲーム、スロット、名前を経て Map0001 にプレイヤーが立つ
 		[Fact]
 		public void NewGameReachesMap0001WithThePlayer()
 		{
@@ -107,7 +107,7 @@ namespace RogueLive.Tests
 			Assert.False(File.Exists(Path.Combine(Game.DataPath, "save001.dat")));
 		}
 
-		// ジョブ 6 の確かめ: 空の名前、空のニックネーム、性別なしは断られる
+		// 空の名前、空のニックネーム、性別なしは断られる
 		[Fact]
 		public void CharacterSettingRefusesEmptyNameNicknameOrNoSex()
 		{
@@ -134,7 +134,7 @@ namespace RogueLive.Tests
 			Assert.Null(GameObject.Find("TitleCanvas/CharacterSetting"));
 		}
 
-		// ジョブ 10: プライバシーポリシーを events/PrivacyPolicy から出して閉じる
+		// プライバシーポリシーを events/PrivacyPolicy から出して閉じる
 		[Fact]
 		public void PrivacyPolicyShowsTextAndCloses()
 		{

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace RogueLive.Tests
 {
-	// CommonObjects の小さな UI と音 (ジョブ 64-68, 70 のフェード)
+	// CommonObjects の小さな UI と音
 	public class UiPartTests
 	{
 
