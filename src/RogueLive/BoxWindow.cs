@@ -474,7 +474,7 @@ namespace RogueLive
         public void OnClickSort()
         {
             CommonObjects.soundManager.PlaySE(SoundManager.SE.Click);
-            CommonObjects.saveManager.saveData.boxSort = (CommonObjects.saveManager.saveData.boxSort + 1) % (int)System.Enum.GetValues(typeof(Sort)).Length;
+            CommonObjects.saveManager.saveData.boxSort = (CommonObjects.saveManager.saveData.boxSort + 1) % System.Enum.GetValues(typeof(Sort)).Length;
             SortItems();
             UpdateList();
             SelectItem(selectedIndex);

@@ -131,7 +131,7 @@ namespace RogueLive
             saveManager = new SaveManager();
             InitBags();
             menuWindow.InitWindow();
-            int seed = (int)Random.Range(0, int.MaxValue);
+            int seed = Random.Range(0, int.MaxValue);
             Random.InitState(seed);
             yield return LoadCommon();
             adMob = new AdMob();

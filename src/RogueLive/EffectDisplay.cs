@@ -166,17 +166,17 @@ namespace RogueLive {
       var cur = elements[elementIndex];
       elementIndex = (elementIndex + 1) % elements.Length;
 
-      cur.gameObject.transform.SetParent((Transform)null, false);
+      cur.gameObject.transform.SetParent(null, false);
       cur.gameObject.transform.SetParent(elementHolder.transform, false);
 
       switch (type) {
       case Type.Damage:
-        cur.text.SetText(((int)value).ToString());
+        cur.text.SetText(value.ToString());
         cur.time = 0.5f;
         cur.text.color = new Color(1, 0.6f, 0.6f);
         break;
       case Type.Recovery:
-        cur.text.SetText(((int)value).ToString());
+        cur.text.SetText(value.ToString());
         cur.time = 0.5f;
         cur.text.color = new Color(0.6f, 0.6f, 1);
         break;

@@ -249,7 +249,7 @@ namespace RogueLive
                 int max = actionP.activateRange;
                 if (obj.Activated)
                 {
-                    max = Mathf.Max(a: max, b: (int)targetObj.status.throwDistance);
+                    max = Mathf.Max(a: max, b: targetObj.status.throwDistance);
                 }
                 if (range > max)
                 {

@@ -254,7 +254,7 @@ namespace RogueLive {
 
 					// 装備
 					flow.Clear();
-					flow.PushBack((JobFlow.Job)Utility.JobWait);
+					flow.PushBack(Utility.JobWait);
 					CommonObjects.effectDisplay.RaycastTarget = true;
 					StartCoroutine(Equip());
 				}

@@ -54,7 +54,7 @@ namespace RogueLive
 				var prefab = req.GetAsset<GameObject>();
 				for (int ii = 0, iimax = particles[i].Length; ii < iimax; ++ii)
 				{
-					var go = GameObject.Instantiate(prefab) as GameObject;
+					var go = GameObject.Instantiate(prefab);
 					go.transform.SetParent(transform);
 					go.SetActive(false);
 					particles[i][ii] = go.GetComponent<ParticleSystem>();

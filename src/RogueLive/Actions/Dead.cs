@@ -34,7 +34,7 @@ namespace RogueLive.Actions
 
                 if (GameManager.Player.Life > 0)
                 {
-                    if (obj.ActivateObjectEvent(Events.ActivateFlag.Dead, attackedObj ?? (MapObject)obj) != MapObjectController.Decide.None)
+                    if (obj.ActivateObjectEvent(Events.ActivateFlag.Dead, attackedObj ?? obj) != MapObjectController.Decide.None)
                     {
                         obj.actionFlow.Clear();
                         obj.reserveFlow.Clear();
@@ -84,7 +84,7 @@ namespace RogueLive.Actions
 
         private bool JobStartDeadEndEvent()
         {
-            if (obj.ActivateObjectEvent(Events.ActivateFlag.DeadEnd, attackedObj ?? (MapObject)obj) != MapObjectController.Decide.None)
+            if (obj.ActivateObjectEvent(Events.ActivateFlag.DeadEnd, attackedObj ?? obj) != MapObjectController.Decide.None)
             {
                 obj.actionFlow.Clear();
                 obj.reserveFlow.Clear();

@@ -46,12 +46,12 @@ namespace RogueLive.Save {
 
         public float AttackDamage {
             get { return attackDamage; }
-            set { attackDamage = Mathf.Min(value, (float)Records.paramMax); }
+            set { attackDamage = Mathf.Min(value, Records.paramMax); }
         }
 
         public float ReceivedDamage {
             get { return receivedDamage; }
-            set { receivedDamage = Mathf.Min(value, (float)Records.paramMax); }
+            set { receivedDamage = Mathf.Min(value, Records.paramMax); }
         }
 
         public int UseFood {
@@ -126,12 +126,12 @@ namespace RogueLive.Save {
 
         public float AttackMax {
             get { return attackMax; }
-            set { attackMax = Mathf.Min(Mathf.Max(value, attackMax), (float)Records.paramMax); }
+            set { attackMax = Mathf.Min(Mathf.Max(value, attackMax), Records.paramMax); }
         }
 
         public float ReceivedMax {
             get { return receivedMax; }
-            set { receivedMax = Mathf.Min(Mathf.Max(value, receivedMax), (float)Records.paramMax); }
+            set { receivedMax = Mathf.Min(Mathf.Max(value, receivedMax), Records.paramMax); }
         }
 
         public int BuyNum {

@@ -128,7 +128,7 @@ namespace RogueLive.Title
             for (int i = 0, count = ses.Length; i < count; ++i)
             {
                 var audio = ses[i].GetComponent<AudioSource>();
-                audio.volume = (float)CommonObjects.saveManager.commonData.settings.seVolume / 100.0f;
+                audio.volume = CommonObjects.saveManager.commonData.settings.seVolume / 100.0f;
                 audio.Play();
             }
         }
