@@ -290,8 +290,7 @@ namespace RogueLive
         /// </summary>
         bool JobCraftNum()
         {
-            NumberSelecter.Type result = CommonObjects.numberSelecter.UpdateWindow();
-            switch (result)
+            switch (CommonObjects.numberSelecter.UpdateWindow())
             {
             case NumberSelecter.Type.OK:
                 {

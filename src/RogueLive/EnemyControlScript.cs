@@ -392,9 +392,8 @@ namespace RogueLive
                                  out CharacterObject fellow)
         {
             var map = GameManager.Map;
-            var enemy = (CharacterObject)null;
             fellow = null;
-            nearEnemy = farEnemy = enemy;
+            nearEnemy = farEnemy = null;
             var selfForward = obj.GetForwardBox();
             var forR = Mathf.Max(a: selfForward.XLength, b: selfForward.ZLength) - 1 +
                        obj.status.throwDistance;

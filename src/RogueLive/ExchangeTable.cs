@@ -220,8 +220,7 @@ namespace RogueLive
             List<DropItem> list = new List<DropItem>();
             for (int i = SearchLevel(start) + 1, last = SearchLevel(check); i <= last; i++)
             {
-                DropItem drop = nodes[i].GetDropItem(parts);
-                list.Add(drop);
+                list.Add(nodes[i].GetDropItem(parts));
             }
 
             //表示用

@@ -129,9 +129,7 @@ namespace RogueLive
         {
             pos -= mapOffset;
 
-            var node = mapNodes[mapSize.z * mapSize.x * pos.y + mapSize.x * pos.z + pos.x];
-
-            return node;
+            return mapNodes[mapSize.z * mapSize.x * pos.y + mapSize.x * pos.z + pos.x];
         }
 
         public MapNode GetMapNodeRange(MapPosition pos)

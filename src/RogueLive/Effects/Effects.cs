@@ -332,8 +332,7 @@ namespace RogueLive.Effects
 
             int maxLevel = GetSummonMagicLevel();
             short power = 0;
-            var t = GetAffectType();
-            switch (t)
+            switch (GetAffectType())
             {
                 case AffectType.Physical:
                     power += (short)Mathf.CeilToInt(serveObj.PoisonAttack * affectRate);
@@ -895,8 +894,7 @@ namespace RogueLive.Effects
         {
             var value = (short)param[0];
             var affectRate = param[4];
-            var t = GetAffectType();
-            switch (t)
+            switch (GetAffectType())
             {
                 case AffectType.Physical:
                     value += (short)Mathf.CeilToInt(status[Status.ExtendParameters.PoisonAttack] * affectRate);

@@ -118,7 +118,6 @@ namespace RogueLive.Effects
 
         public float IncreaseRate()
         {
-            float   rate    = param[Param.Param0];
             return param[Param.Param0];
         }
 	}

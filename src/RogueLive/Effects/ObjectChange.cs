@@ -322,8 +322,7 @@ namespace RogueLive.Effects
 		// 軽減量を取得
 		public float ReduceRate()
 		{
-			float reduce = param[Param.Reduce];
-			return reduce;
+			return param[Param.Reduce];
 		}
 	}
 
