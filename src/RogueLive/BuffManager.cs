@@ -358,7 +358,7 @@ namespace RogueLive
 
 		public MapObjectTable.Flag GetAttackFlag()
 		{
-			MapObjectTable.Flag flag = (MapObjectTable.Flag)0;
+			MapObjectTable.Flag flag = MapObjectTable.Flag.None;
 			int i = 0;
 			for (int num = buffs.Length; i < num; i++)
 			{
@@ -455,25 +455,25 @@ namespace RogueLive
 
 		public void ClearCampIn()
 		{
-			buffs[2].Clear();
-			buffs[3].Clear();
-			buffs[4].Clear();
-			buffs[5].Clear();
-			buffs[6].Clear();
-			buffs[7].Clear();
-			buffs[8].Clear();
-			buffs[9].Clear();
-			buffs[10].Clear();
+			buffs[(int)Type.AttackBuff].Clear();
+			buffs[(int)Type.DefenseBuff].Clear();
+			buffs[(int)Type.RecoveryBuff].Clear();
+			buffs[(int)Type.WeaponBuff].Clear();
+			buffs[(int)Type.ArmorBuff].Clear();
+			buffs[(int)Type.SurvivalBuff].Clear();
+			buffs[(int)Type.AttackDebuff].Clear();
+			buffs[(int)Type.DefenseDebuff].Clear();
+			buffs[(int)Type.RecoveryDebuff].Clear();
 		}
 
 		public void ClearWeapon()
 		{
-			buffs[5].Clear();
+			buffs[(int)Type.WeaponBuff].Clear();
 		}
 
 		public void ClearArmor()
 		{
-			buffs[6].Clear();
+			buffs[(int)Type.ArmorBuff].Clear();
 		}
 
 		public bool CheckEffect(Predicate<Effects.Param> pred)

@@ -36,8 +36,8 @@ namespace RogueLive
             parents = new int[num];
             marks = new int[num];
             closed = new bool[num];
-            heap = new int[num * 8 + 1];
-            heapScores = new int[num * 8 + 1];
+            heap = new int[num * MapDirection.dirs.Length + 1];
+            heapScores = new int[num * MapDirection.dirs.Length + 1];
         }
 
         /// <summary>

@@ -184,7 +184,7 @@ namespace RogueLive.Actions
             if ((flag & MapObjectTable.Flag.Strike) != 0)
                 return MapObjectTable.Flag.Strike;
 
-            return 0;
+            return MapObjectTable.Flag.None;
         }
 
         private bool JobStartAttackMotion()

@@ -188,7 +188,7 @@ namespace RogueLive.Effects
 							{
 								//方向
 								MapDirection.Type runDir = MapDirection.GetHorizontalDirection(serveObj.pos, receiveObject.pos);
-								if (runDir == 0)
+								if (runDir == MapDirection.Type.None)
 								{
 									//向きがない場合は発生オブジェクトの向き
 									runDir = serveObj.dir;

@@ -126,7 +126,7 @@ namespace RogueLive.Effects
 			if (particle) {
 				CommonObjects.soundManager.PlaySE (SoundManager.SE.Bad);
 				CommonObjects.particleManager.Play (receiveObj.pos.ToWorldPosition (), ParticleManager.Type.Bad);
-				CommonObjects.effectDisplay.Damage (Mathf.CeilToInt (damage), receiveObj, 11);
+				CommonObjects.effectDisplay.Damage (Mathf.CeilToInt (damage), receiveObj, EffectDisplay.DamageType.Normal);
 				CommonObjects.messageWindow.Push (receiveObj.Name + "は" + Status.GetParamName (paramType) + "に" + damage + "のダメージ");
 				this.obj = receiveObj;
 				this.lerp = 0.0f;

@@ -317,7 +317,7 @@ namespace RogueLive.Effects
 				target.StopMove();
 				CommonObjects.messageWindow.Push(target.Name + "のスタミナに" + Mathf.CeilToInt(pow) + "のダメージ", target);
 				CommonObjects.particleManager.Play(target.pos.ToWorldPosition(), ParticleManager.Type.Hit);
-				CommonObjects.effectDisplay.Damage(Mathf.CeilToInt(pow), target, 11);
+				CommonObjects.effectDisplay.Damage(Mathf.CeilToInt(pow), target, EffectDisplay.DamageType.Normal);
 			}
 		}
 	}
