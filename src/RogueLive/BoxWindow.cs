@@ -304,18 +304,18 @@ namespace RogueLive
         private void PutIn(int num)
         {
             var node = nodes[selectedIndex];
-            var bagNode = CommonObjects.itemBox.Push(node.item.bag.state, num, node.itemParam);
-            if (bagNode == null)
+            var boxNode = CommonObjects.itemBox.Push(node.item.bag.state, num, node.itemParam);
+            if (boxNode == null)
             {
                 CommonObjects.soundManager.PlaySE(SoundManager.SE.Click);
                 CommonObjects.messageWindow.PushPlayer("箱がぱんぱんだ");
                 return;
             }
-            var boxNode = CommonObjects.itemBag.Pop(node.item.bag, num);
+            var bagNode = CommonObjects.itemBag.Pop(node.item.bag, num);
             CommonObjects.messageWindow.PushPlayer(node.mapObjectParam.Name + "を" + num + "個入れた");
             CommonObjects.soundManager.PlaySE(SoundManager.SE.Lift);
-            node.item.bag = boxNode;
-            node.item.box = bagNode;
+            node.item.bag = bagNode;
+            node.item.box = boxNode;
             UpdateList();
             SelectItem(selectedIndex);
         }

@@ -171,21 +171,21 @@ namespace RogueLive
             }
             var obj = this.obj;
             var map = GameManager.Map;
-            var oD = MapDirection.GetHorizontalDirection(origin: obj.pos, target: pos);
-            if (oD == MapDirection.Type.None)
+            var dir = MapDirection.GetHorizontalDirection(origin: obj.pos, target: pos);
+            if (dir == MapDirection.Type.None)
             {
                 return false;
             }
-            oD = MapDirection.Turn(dir: oD, step: 3);
+            dir = MapDirection.Turn(dir: dir, step: 3);
             for (int i = 0, n = MapDirection.dirs.Length; i < n; ++i)
             {
-                oD = MapDirection.Turn(dir: oD, step: 1);
-                if (map.GetMovePosition(obj: obj, dir: oD, pos: obj.pos, up: 1,
-                                        down: 2, box: obj.GetTurnBox(dir: oD)).InValid())
+                dir = MapDirection.Turn(dir: dir, step: 1);
+                if (map.GetMovePosition(obj: obj, dir: dir, pos: obj.pos, up: 1,
+                                        down: 2, box: obj.GetTurnBox(dir: dir)).InValid())
                 {
                     continue;
                 }
-                if (!obj.CheckTurn(dir: oD))
+                if (!obj.CheckTurn(dir: dir))
                 {
                     continue;
                 }
@@ -395,9 +395,9 @@ namespace RogueLive
             fellow = null;
             nearEnemy = farEnemy = null;
             var selfForward = obj.GetForwardBox();
-            var forR = Mathf.Max(a: selfForward.XLength, b: selfForward.ZLength) - 1 +
+            var rangeMax = Mathf.Max(a: selfForward.XLength, b: selfForward.ZLength) - 1 +
                        obj.status.throwDistance;
-            var list = map.GetRoundMapObjects(pos: obj.pos, dir: obj.dir, outerNum: forR, height: forR,
+            var list = map.GetRoundMapObjects(pos: obj.pos, dir: obj.dir, outerNum: rangeMax, height: rangeMax,
                                               types: NodeTypes.Character);
             for (int i = 0, n = list.Count; i < n; ++i)
             {

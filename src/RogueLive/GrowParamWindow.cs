@@ -124,19 +124,19 @@ namespace RogueLive {
 		private void SelectParam(int index) {
 			PlayerObject player = GameManager.Player;
 			player.StatusAjustment();
+			Status.ExtendStatus nextStatus = new Status.ExtendStatus(player, player.status);
 			Status.ExtendStatus currStatus = new Status.ExtendStatus(player, player.status);
-			Status.ExtendStatus afterStatus = new Status.ExtendStatus(player, player.status);
-			currStatus[(Status.BasicParameters)index] = (short)Mathf.Min(currStatus[(Status.BasicParameters)index] + 1, ParamTable.BasicParameterMax);
+			nextStatus[(Status.BasicParameters)index] = (short)Mathf.Min(nextStatus[(Status.BasicParameters)index] + 1, ParamTable.BasicParameterMax);
+			nextStatus.UpdateStatus(player, player.equipItems, player.buffs);
 			currStatus.UpdateStatus(player, player.equipItems, player.buffs);
-			afterStatus.UpdateStatus(player, player.equipItems, player.buffs);
 
 			// パラメータを表示
 			for (int i = 0, length = Status.ExtendParametersList.Length; i < length; i++) {
 				Status.ExtendParameters extendParam = Status.ExtendParametersList[i];
-				short num = afterStatus[extendParam];
+				short num = currStatus[extendParam];
 				string numString = string.Format("{0,3}", num);
 				if ((targetStatus & (1 << index)) != 0) {
-					short nextNum = currStatus[extendParam];
+					short nextNum = nextStatus[extendParam];
 					string nextNumString = (num < nextNum ? "+" : (nextNum - num == 0 ? " " : string.Empty)) + (nextNum - num);
 					paramNumber[i].SetText(string.Format("<mspace=1.3em>{0,3}", numString) + string.Format("({0,4})</mspace>", nextNumString));
 				}

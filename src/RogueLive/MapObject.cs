@@ -532,9 +532,9 @@ namespace RogueLive{
 
     public void MoveLiftObject(){
       if( liftUpObject != null ){
-        var obj = gameObject.transform.position;
-        obj.y += Box.YLength / 2.0f;
-        liftUpObject.gameObject.transform.position = obj;
+        var position = gameObject.transform.position;
+        position.y += Box.YLength / 2.0f;
+        liftUpObject.gameObject.transform.position = position;
         liftUpObject.MoveLiftObject();
       }
     }

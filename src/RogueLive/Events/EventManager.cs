@@ -59,22 +59,22 @@ namespace RogueLive.Events
 		public void CreateEvents()
 		{
 			var eventObjs = GameObject.FindGameObjectsWithTag("Event");
-			MapPosition min = new MapPosition(int.MinValue, int.MinValue, int.MinValue);
-			MapPosition max = new MapPosition(int.MaxValue, int.MaxValue, int.MaxValue);
+			MapPosition max = new MapPosition(int.MinValue, int.MinValue, int.MinValue);
+			MapPosition min = new MapPosition(int.MaxValue, int.MaxValue, int.MaxValue);
 			for (int i = 0, count = eventObjs.Length; i < count; ++i)
 			{
 				MapPosition pos = new MapPosition(eventObjs[i].transform.position);
-				min.x = Mathf.Max(pos.x, min.x);
-				min.y = Mathf.Max(pos.y, min.y);
-				min.z = Mathf.Max(pos.z, min.z);
-				max.x = Mathf.Min(pos.x, max.x);
-				max.y = Mathf.Min(pos.y, max.y);
-				max.z = Mathf.Min(pos.z, max.z);
+				max.x = Mathf.Max(pos.x, max.x);
+				max.y = Mathf.Max(pos.y, max.y);
+				max.z = Mathf.Max(pos.z, max.z);
+				min.x = Mathf.Min(pos.x, min.x);
+				min.y = Mathf.Min(pos.y, min.y);
+				min.z = Mathf.Min(pos.z, min.z);
 			}
-			mapOffset = max;
-			mapSize.x = min.x - max.x + 1;
-			mapSize.y = min.y - max.y + 1;
-			mapSize.z = min.z - max.z + 1;
+			mapOffset = min;
+			mapSize.x = max.x - min.x + 1;
+			mapSize.y = max.y - min.y + 1;
+			mapSize.z = max.z - min.z + 1;
 
 			nodes = new EventInfo[mapSize.x * mapSize.y * mapSize.z];
 

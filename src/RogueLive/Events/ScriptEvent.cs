@@ -404,10 +404,10 @@ namespace RogueLive.Events
 				break;
 
 			case ScriptCommand.SpawnType.Empty:
-				var boxPos = obj.GetForwardBox();
-				if (GameManager.Map.CheckExist(obj, obj.pos, boxPos))
+				var box = obj.GetForwardBox();
+				if (GameManager.Map.CheckExist(obj, obj.pos, box))
 				{
-					GameManager.Map.SetMapObjectToNode(obj, obj.pos, boxPos);
+					GameManager.Map.SetMapObjectToNode(obj, obj.pos, box);
 					succeed = true;
 				}
 				else
