@@ -158,34 +158,34 @@ namespace Carving
 			}
 			if (Input.touchCount >= 2)
 			{
-				Touch touch = Input.GetTouch(0);
-				Touch touch2 = Input.GetTouch(1);
-				if (touch2.phase == TouchPhase.Began)
+				Touch first = Input.GetTouch(0);
+				Touch second = Input.GetTouch(1);
+				if (second.phase == TouchPhase.Began)
 				{
-					backDistance = Vector2.Distance(touch.position, touch2.position);
+					backDistance = Vector2.Distance(first.position, second.position);
 				}
-				else if (touch.phase == TouchPhase.Moved && touch2.phase == TouchPhase.Moved)
+				else if (first.phase == TouchPhase.Moved && second.phase == TouchPhase.Moved)
 				{
-					float num = Vector2.Distance(touch.position, touch2.position);
-					float scrollValue = (num - backDistance) / DragDistance;
-					backDistance = num;
+					float distance = Vector2.Distance(first.position, second.position);
+					float scrollValue = (distance - backDistance) / DragDistance;
+					backDistance = distance;
 					ScrollValue = scrollValue;
 					return Result.Scroll;
 				}
 				return Result.None;
 			}
-			Touch touch3 = Input.GetTouch(0);
-			if (touch3.phase == TouchPhase.Began)
+			Touch touch = Input.GetTouch(0);
+			if (touch.phase == TouchPhase.Began)
 			{
 				pressing = true;
-				StartPos = touch3.position;
-				CurrentPos = touch3.position;
-				prePos = touch3.position;
+				StartPos = touch.position;
+				CurrentPos = touch.position;
+				prePos = touch.position;
 				PressingTime = 0f;
 				drag = false;
 				result = Result.Press;
 			}
-			if (touch3.phase == TouchPhase.Stationary && pressing)
+			if (touch.phase == TouchPhase.Stationary && pressing)
 			{
 				result = Result.Pressing;
 				PressingTime += Time.deltaTime;
@@ -194,23 +194,23 @@ namespace Carving
 					result = Result.LongPressing;
 				}
 			}
-			if (touch3.phase == TouchPhase.Moved && pressing && Vector3.Distance(touch3.position, StartPos) >= DragDistance)
+			if (touch.phase == TouchPhase.Moved && pressing && Vector3.Distance(touch.position, StartPos) >= DragDistance)
 			{
 				if (!drag)
 				{
-					CurrentPos = (StartPos = touch3.position);
+					CurrentPos = (StartPos = touch.position);
 				}
 				drag = true;
 				prePos = CurrentPos;
-				CurrentPos = touch3.position;
+				CurrentPos = touch.position;
 				result = Result.Drag;
 			}
-			if (touch3.phase == TouchPhase.Ended && pressing)
+			if (touch.phase == TouchPhase.Ended && pressing)
 			{
 				if (drag)
 				{
 					prePos = CurrentPos;
-					CurrentPos = touch3.position;
+					CurrentPos = touch.position;
 					result = Result.Drop;
 				}
 				else

@@ -413,10 +413,10 @@ namespace RogueLive
         public void OnClickReplenish()
         {
             bool sound = false;
-            var items = ParamTable.ReplenishItems.Split(splitter);
-            for (int i = 0, imax = items.Length; i < imax; ++i)
+            var ids = ParamTable.ReplenishItems.Split(splitter);
+            for (int i = 0, imax = ids.Length; i < imax; ++i)
             {
-                int id = int.Parse(items[i]);
+                int id = int.Parse(ids[i]);
                 var state = new MapObjectState() { id = id };
                 var mapObjectParam = CommonObjects.mapObjectTable[id];
                 var itemParam = CommonObjects.itemTable[id];

@@ -197,8 +197,8 @@ namespace RogueLive
 
             name = Status.GetEquipPartsName((Status.EquipParts)parts);
 
-            bool cleared;
-            Save.EventData data = CommonObjects.saveManager.saveData.GetEventData(questID, out cleared);
+            bool created;
+            Save.EventData data = CommonObjects.saveManager.saveData.GetEventData(questID, out created);
 
             int start = Mathf.CeilToInt(data[parts]);
             int end = nodes[nodes.Count - 1].power;

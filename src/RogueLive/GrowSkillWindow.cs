@@ -98,15 +98,15 @@ public class GrowSkillWindow : MonoBehaviour, IMenuWindow
 				Param effect = itemParam.GetEffect(i);
 				if(effect.type != RogueLive.Effects.Type.GrowSkill){ continue; }
 				for(int j = 0; j < Param.paramMax; j++){
-					int param = (int)effect[j];
-					if(param < 0){
+					int skillID = (int)effect[j];
+					if(skillID < 0){
 						skills.Clear();
 						for(int k = 0, kmax = CommonObjects.skillBag.Count; k < kmax; k++){
 							skills.Add(CommonObjects.skillBag[k]);
 						}
 						return;
-					}else if(param > 0){
-						skillIDs.Add(param);
+					}else if(skillID > 0){
+						skillIDs.Add(skillID);
 					}
 				}
 			}
@@ -125,9 +125,9 @@ public class GrowSkillWindow : MonoBehaviour, IMenuWindow
 				Param effect = itemParam.GetEffect(i);
 				if(effect.type != RogueLive.Effects.Type.GrowSkill){ continue; }
 				for(int j = 0; j < Param.paramMax; j++){
-					int param = (int)effect[j];
-					if(param > 0){
-						ids.Add(param);
+					int skillID = (int)effect[j];
+					if(skillID > 0){
+						ids.Add(skillID);
 					}
 				}
 			}

@@ -227,10 +227,10 @@ namespace RogueLive
                     }
                 }
                 builder.Append(Utility.ReplaceTagText(node.objParam.detail));
-                var equTable = CommonObjects.equipTable[node.objParam.id];
-                if (equTable != null)
+                var equipParam = CommonObjects.equipTable[node.objParam.id];
+                if (equipParam != null)
                 {
-                    Utility.GetEquipInfo(equTable, builder);
+                    Utility.GetEquipInfo(equipParam, builder);
                 }
                 detailText.SetText(builder);
                 Utility.UpdateScrollText(detailText);

@@ -472,7 +472,7 @@ namespace RogueLive
         {
             obj.pos = mapPos;
 
-            var startObj = CreateNodeByMapObject(obj, obj.info.type, mapPos, null);
+            var parentNode = CreateNodeByMapObject(obj, obj.info.type, mapPos, null);
 
             switch (box.type)
             {
@@ -480,7 +480,7 @@ namespace RogueLive
                 {
                     for (int y = -box.MinusY + 1; y < box.PlusY; y++)
                     {
-                        CreateNodeByMapObject(obj, obj.info.type, mapPos.GetMovedPos(0, y, 0), startObj);
+                        CreateNodeByMapObject(obj, obj.info.type, mapPos.GetMovedPos(0, y, 0), parentNode);
                     }
                     break;
                 }
@@ -495,7 +495,7 @@ namespace RogueLive
                                 if (x == 0 && y == 0 & z == 0)
                                     continue;
 
-                                CreateNodeByMapObject(obj, obj.info.type, mapPos.GetMovedPos(x, y, z), startObj);
+                                CreateNodeByMapObject(obj, obj.info.type, mapPos.GetMovedPos(x, y, z), parentNode);
                             }
                         }
                     }
@@ -1300,20 +1300,20 @@ namespace RogueLive
                     {
                         for (int x = -box.MinusX; x < box.PlusX; x++)
                         {
-                            bool b = false;
+                            bool found = false;
                             while (pos.y >= 0)
                             {
                                 var node = GetMapNodeRange(pos.GetMovedPos(x, 0, z));
                                 if (node != null && node.type == MapNode.Type.Ground)
                                 {
-                                    b = true;
+                                    found = true;
                                     break;
                                 }
 
                                 pos.y--;
                             }
 
-                            if (!b)
+                            if (!found)
                             {
                                 return false;
                             }

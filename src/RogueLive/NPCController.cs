@@ -30,13 +30,13 @@ namespace RogueLive
 
 			var actionParam = (obj as CharacterObject).actionParam;
 			// ターゲットと距離が離れているなら動かない
-			var activateRange = 0;
+			var targetDist = 0;
 			var horizontalDirection = MapDirection.GetHorizontalDirection(obj.pos, targetObj.pos);
 			if (horizontalDirection != MapDirection.Type.None)
 			{
-				activateRange = obj.GetTurnBox(horizontalDirection).GetDistance(obj.pos, targetObj.pos, targetObj.GetForwardBox());
+				targetDist = obj.GetTurnBox(horizontalDirection).GetDistance(obj.pos, targetObj.pos, targetObj.GetForwardBox());
 			}
-			if (activateRange > actionParam.activateRange) return Decide.None;
+			if (targetDist > actionParam.activateRange) return Decide.None;
 
 			// 逃げる
 			{

@@ -17,7 +17,7 @@ namespace RogueLive
         /// <summary> 道具袋に移動する行動 </summary>
         private PutInBag putInBagAction;
         /// <summary> 道具袋から取り出す行動 </summary>
-        private TakeOutBag taskOutBagAction;
+        private TakeOutBag takeOutBagAction;
         /// <summary> 合成する行動 </summary>
         private Craft craftAction;
 
@@ -49,7 +49,7 @@ namespace RogueLive
 
             useItemAction = new UseItem(this);
             putInBagAction = new PutInBag(this);
-            taskOutBagAction = new TakeOutBag(this);
+            takeOutBagAction = new TakeOutBag(this);
             craftAction = new Craft(this);
 
             // 詳細ステータスの更新
@@ -231,7 +231,7 @@ namespace RogueLive
         {
             if (putInBagAction.Check())
             {
-                taskOutBagAction.CancelOnceTakeOut();
+                takeOutBagAction.CancelOnceTakeOut();
                 return true;
             }
             return false;
@@ -255,7 +255,7 @@ namespace RogueLive
             if (base.Throw())
             {
                 // 道具袋からのアイテム取り出し
-                if (taskOutBagAction.OnceExecute())
+                if (takeOutBagAction.OnceExecute())
                 { }
 
                 return true;
@@ -271,7 +271,7 @@ namespace RogueLive
         /// <returns>行動可能ならtrue</returns>
         public bool CheckLiftFromBag(ItemBag.Node itemNode, bool liftAll)
         {
-            return taskOutBagAction.Check(itemNode, liftAll);
+            return takeOutBagAction.Check(itemNode, liftAll);
         }
 
         /// <summary>
@@ -280,7 +280,7 @@ namespace RogueLive
         /// <returns>持てればtrue</returns>
         public bool LiftFromBag()
         {
-            return taskOutBagAction.Execute();
+            return takeOutBagAction.Execute();
         }
 
         /// <summary>

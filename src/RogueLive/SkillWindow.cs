@@ -56,15 +56,15 @@ namespace RogueLive
             nodes = new Node[skillList.childCount]; 
             for (int i = 0, n = nodes.Length; i < n; ++i)
             {
-                Node n1 = new Node();
+                Node node = new Node();
 
                 Transform child = skillList.GetChild(i);
-                n1.icon = child.Find("Icon").GetComponent<Image>();
-                n1.name = child.Find("Name").GetComponent<TextMeshProUGUI>();
-                n1.coolTime = child.Find("CoolTime").GetComponent<TextMeshProUGUI>();
-                n1.button = child.GetComponent<Button>();
+                node.icon = child.Find("Icon").GetComponent<Image>();
+                node.name = child.Find("Name").GetComponent<TextMeshProUGUI>();
+                node.coolTime = child.Find("CoolTime").GetComponent<TextMeshProUGUI>();
+                node.button = child.GetComponent<Button>();
 
-                nodes[i] = n1;
+                nodes[i] = node;
             }
 
             skills = new List<SkillState>(CommonObjects.skillBag.Count);

@@ -42,11 +42,11 @@ namespace RogueLive {
                 this.ClearEffects(parts);
             }
             private void CreateEffects(EquipParts parts) {
-                MapObjectState id = this[parts];
-                if (!id.Valid())
+                MapObjectState item = this[parts];
+                if (!item.Valid())
                     return;
-                ItemTable.Param param = CommonObjects.itemTable[id.id];
-                MapObjectTable.Param p = CommonObjects.mapObjectTable[id.id];
+                ItemTable.Param param = CommonObjects.itemTable[item.id];
+                MapObjectTable.Param p = CommonObjects.mapObjectTable[item.id];
                 for (int i = 0; i < ItemTable.effectMax; i++) {
                     this.effects[(int)parts * ItemTable.effectMax + i] = Manager.Create(new EffectInfo() { param = param.GetEffect(i), itemParam = param });
                 }

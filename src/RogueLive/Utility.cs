@@ -97,8 +97,8 @@ namespace RogueLive {
 				var req = AssetCache.LoadAssetAsync("prefabs", mapObjectParam.resource, typeof(GameObject));
 				yield return AssetCache.WaitRequest(req);
 				for(int i = 0; i < dropNum; i++) {
-					var gameObject = GameManager.Map.InstantiateMapObject(state, parent.pos, MapDirection.Get8dirsTo4dirs(parent.dir), req.GetAsset<GameObject>());
-					if(GameManager.Map.MoveRoundOrDestroy(gameObject, parent.dir, false, true)){
+					var dropObj = GameManager.Map.InstantiateMapObject(state, parent.pos, MapDirection.Get8dirsTo4dirs(parent.dir), req.GetAsset<GameObject>());
+					if(GameManager.Map.MoveRoundOrDestroy(dropObj, parent.dir, false, true)){
 						dropMap(mapObjectParam.Name);
 					}
 				}
@@ -308,7 +308,7 @@ namespace RogueLive {
 			int dir = MapDirection.DirDiff(eyeObject.dir, MapDirection.GetHorizontalDirection(eyeObject.pos, target.pos));
 			return Mathf.Abs(dir) <= width;
 		}
-		private static string WordScrambler(Match match){
+		private static string ReplaceTag(Match match){
 			string capture = match.Value;
 			if(capture == "[player]"){
 				return GameManager.Player.Name;
@@ -399,7 +399,7 @@ namespace RogueLive {
 			}
 		}
 		public static string ReplaceTagText(this string text){
-			return tagRegex.Replace(text, WordScrambler);
+			return tagRegex.Replace(text, ReplaceTag);
 		}
 		[System.Diagnostics.Conditional("RLDEBUG")]
 		public static void Test() {
@@ -434,16 +434,16 @@ namespace RogueLive {
 				}
 				return -1;
 			};
-			int plv = 0;
-			var tmpe = obj.GetEffect(comparison) as Effects.Picking;
-			if(tmpe != null){
-			plv = Mathf.Max(plv, tmpe.GetLevel());
+			int level = 0;
+			var picking = obj.GetEffect(comparison) as Effects.Picking;
+			if(picking != null){
+			level = Mathf.Max(level, picking.GetLevel());
 			}
-			tmpe = (obj as CharacterObject).GetPassiveSkillEffect(comparison) as Effects.Picking;
-			if(tmpe != null){
-			plv = Mathf.Max(plv, tmpe.GetLevel());
+			picking = (obj as CharacterObject).GetPassiveSkillEffect(comparison) as Effects.Picking;
+			if(picking != null){
+			level = Mathf.Max(level, picking.GetLevel());
 			}
-			return plv;
+			return level;
 		}
 		public static void PushRecipe(int id){
 			var recipeParam = CommonObjects.recipeTable[id];

@@ -152,10 +152,10 @@ namespace RogueLive.Actions
                     var req = CommonObjects.itemSetTable.DropItemSet(dropParam.dropSet, obj.pos, obj.dir, 1f, true);
                     yield return req;
 
-                    var o = req.Current as MapObject;
+                    var dropObj = req.Current as MapObject;
 
-                    if (o != null)
-                        CommonObjects.messageWindow.Push(o.Name + "を落とした");
+                    if (dropObj != null)
+                        CommonObjects.messageWindow.Push(dropObj.Name + "を落とした");
                 }
 
                 if (dropParam.money > 0)

@@ -139,12 +139,12 @@ namespace RogueLive.Actions
 				if(dir == MapDirection.Type.None)							dir					= MapDirection.Type.North;
 				else														dir					= MapDirection.Turn(dir, -1);
 
-				MapPosition	pos1				= mapManager.GetStandNodeRound(obj, pos, box, outerRange, dir);
+				MapPosition	dropPos				= mapManager.GetStandNodeRound(obj, pos, box, outerRange, dir);
 
-				if(pos1.InValid() == false)
+				if(dropPos.InValid() == false)
 				{
-					if(throwObj == targetObj && drop != null)	drop(throwObj, pos1, box);
-					else if(hitAndDrop != null)				hitAndDrop(throwObj, targetObj, pos, pos1, box);
+					if(throwObj == targetObj && drop != null)	drop(throwObj, dropPos, box);
+					else if(hitAndDrop != null)				hitAndDrop(throwObj, targetObj, pos, dropPos, box);
 
 					return true;
 				}
@@ -158,11 +158,11 @@ namespace RogueLive.Actions
 				if(dir == MapDirection.Type.None)							dir					= MapDirection.Type.North;
 				else														dir					= MapDirection.Turn(dir, -1);
 
-				MapPosition	pos1				= mapManager.GetStandNodeRound(obj, pos, box, outerRange, dir);
+				MapPosition	dropPos				= mapManager.GetStandNodeRound(obj, pos, box, outerRange, dir);
 
-				if(pos1.InValid() == false)
+				if(dropPos.InValid() == false)
 				{
-					if(hitAndDrop != null)		hitAndDrop(throwObj, null, pos, pos1, box);
+					if(hitAndDrop != null)		hitAndDrop(throwObj, null, pos, dropPos, box);
 
 					return true;
 				}

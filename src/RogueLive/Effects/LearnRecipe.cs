@@ -83,8 +83,8 @@ namespace RogueLive.Effects
                     continue;
                 }
 
-                RecipeTable.Param   ingre   = CommonObjects.recipeTable[recipeID];
-                MapObjectTable.Param item   = CommonObjects.mapObjectTable[ingre.itemID];
+                RecipeTable.Param   recipeParam   = CommonObjects.recipeTable[recipeID];
+                MapObjectTable.Param item   = CommonObjects.mapObjectTable[recipeParam.itemID];
 
                 if( CommonObjects.recipeBag.Push( recipeID ) )
                 {

@@ -105,9 +105,9 @@ namespace RogueLive.Effects
 
         private bool JobAttack()
         {
-            MapPosition dir = MapDirection.GetMovePosition( targetObj.pos, targetObj.dir );
+            MapPosition attackPos = MapDirection.GetMovePosition( targetObj.pos, targetObj.dir );
 
-            if( targetObj.CheckAttack( dir ) && ! targetObj.Attack(false) )
+            if( targetObj.CheckAttack( attackPos ) && ! targetObj.Attack(false) )
             {
                 targetObj.effectFlow.Clear();
                 return true;

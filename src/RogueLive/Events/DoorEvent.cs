@@ -74,12 +74,12 @@ namespace RogueLive.Events
                     }
                     if (!clearKey && level > 0)
                     {
-                        int g_level = 0;
-                        if (picking != null) { g_level = picking.GetLevel(); }
-                        else { g_level = Utility.PickingLevel(triggerObj); }
+                        int pickingLevel = 0;
+                        if (picking != null) { pickingLevel = picking.GetLevel(); }
+                        else { pickingLevel = Utility.PickingLevel(triggerObj); }
 
                         // ロックレベル判定
-                        if (g_level < level)
+                        if (pickingLevel < level)
                         {
                             CommonObjects.messageWindow.Push("扉にはカギ(Lv" + level + ")がかかっている");
                             StartNext();
