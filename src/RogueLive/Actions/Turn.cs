@@ -73,10 +73,10 @@ namespace RogueLive.Actions
 				return true;
 			}
 
-			MapNodeBox stb = obj.GetTurnBox( targetDir );
-			if ( GameManager.Map.CheckStand( obj, obj.pos, stb, false ) )
+			MapNodeBox turnBox = obj.GetTurnBox( targetDir );
+			if ( GameManager.Map.CheckStand( obj, obj.pos, turnBox, false ) )
 			{
-				GameManager.Map.MoveMapObject( obj, obj.pos, obj.pos, obj.GetTurnBox( obj.dir ), stb );
+				GameManager.Map.MoveMapObject( obj, obj.pos, obj.pos, obj.GetTurnBox( obj.dir ), turnBox );
 
 				decide = GetAction(); // その場の旋回は旋回イベントを起こす
 				StartRotate( targetDir );
@@ -163,11 +163,11 @@ namespace RogueLive.Actions
 			}
 
 			// スライド条件.
-			MapNodeBox pfb = obj.GetForwardBox();
+			MapNodeBox forwardBox = obj.GetForwardBox();
 			MapPosition goal = obj.pos;
 			for ( int i = 0; i < goalAngle; i++ )
 			{
-				MapPosition stay = GameManager.Map.GetMoveExistPosition( obj, targetDir, goal, 1, 0, pfb );
+				MapPosition stay = GameManager.Map.GetMoveExistPosition( obj, targetDir, goal, 1, 0, forwardBox );
 				if ( stay.InValid() )
 				{
 					if ( i == 0 )
@@ -180,7 +180,7 @@ namespace RogueLive.Actions
 					break;
 				}
 
-				MapPosition place = GameManager.Map.GetLandingPosition( obj, stay, pfb );
+				MapPosition place = GameManager.Map.GetLandingPosition( obj, stay, forwardBox );
 				if ( place.InValid() )
 				{
 					if ( i == 0 )
@@ -198,7 +198,7 @@ namespace RogueLive.Actions
 
 			obj.ActivateSpaceEvent( ActivateFlag.GoOut );
 
-			GameManager.Map.MoveMapObject( obj, obj.pos, goal, pfb, pfb );
+			GameManager.Map.MoveMapObject( obj, obj.pos, goal, forwardBox, forwardBox );
 			obj.SetPosLiftObject();
 			return false;
 		}
